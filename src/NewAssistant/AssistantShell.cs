@@ -36,7 +36,7 @@ internal sealed class VisibleGameFrameSource : IDisposable
     }
 
     // Screen/client geometry is physical only inside this OS DPI boundary.
-    private static readonly nint PerMonitorV2 = new(-4);
+    private static readonly nint PerMonitorV2 = -4;
 
     internal static IReadOnlyList<VisibleGameWindow> FindWindows()
     {

@@ -55,7 +55,7 @@ public sealed class HangingEditor : UserControl
         { return SkillCatalog.Name(id, value.Skills.Actions.FirstOrDefault(a => a.Action.Id == id)?.Action.Name); });
         // This index mapping must stay the exact inverse of the one in Commit.
         filter = Ui.Combo(new[] { "只打勾选怪物", "范围内全部怪物", "排除勾选怪物" },
-            value.Mode == FilterMode.Only ? 1 : value.Mode == FilterMode.Exclude ? 2 : 0, 160);
+            value.Mode == FilterMode.All ? 1 : value.Mode == FilterMode.Exclude ? 2 : 0, 160);
         // Checking a monster while index 1 is chosen switches the filter to index 0.
         monsters.SelectionChanged += delegate { if (monsters.SelectedIds.Length != 0 && filter.SelectedIndex==1)filter.SelectedIndex=0; };
         normal = Ui.Check("技能不可用时普攻", value.NormalAttack); approach = Ui.Check("自动接近", value.Approach);
@@ -88,7 +88,7 @@ public sealed class HangingEditor : UserControl
     public void Commit()
     {
         settings.Enabled=true;
-        settings.Mode = filter.SelectedIndex==1 ? FilterMode.Only : filter.SelectedIndex==2 ? FilterMode.Exclude : FilterMode.Around;
+        settings.Mode = filter.SelectedIndex==1 ? FilterMode.All : filter.SelectedIndex==2 ? FilterMode.Exclude : FilterMode.Include;
         // Saved keys still include names that were never resolved.
         settings.Monsters = monsters.SelectedKeys; settings.MonsterNames = monsters.SelectedNames;
         settings.NormalAttack = normal.Checked; settings.Approach = approach.Checked;

@@ -20,7 +20,7 @@ public sealed class PickupEditor : UserControl {
   internal PickupEditor(PickupSettings value, Func<Snapshot> read, Func<string?> catalogRoot) {
     settings = value;
     Dock = DockStyle.Fill;
-    var catalog = new AssistantCatalog<DragonLauncher.AssistantCatalogEntry>(
+    var catalog = new CatalogCache<DragonLauncher.AssistantCatalogEntry>(
       catalogRoot, DragonLauncher.AssistantElementsCatalog.LoadTimedItemCatalog);
     // This set is shared by both lists, so an item ticked in one list also counts as ticked in the
     // other. The SelectionChanged handlers below make each list redraw when the other changes.
@@ -49,10 +49,10 @@ public sealed class PickupEditor : UserControl {
     bag.SelectionChanged += () => ground.SyncSelection();
     preferBulk = Ui.Check("符合条件时优先一键拾取（随自动挂机启停）", value.PreferBulk);
     enabled = Ui.Check("启用自动捡物", value.Enabled);
-    // The index order is 0 Include, 1 Off, 2 Exclude. Commit maps it back the same way, so change
+    // The index order is 0 Include, 1 All, 2 Exclude. Commit maps it back the same way, so change
     // both together.
     mode = Ui.Combo(["只捡勾选物品", "范围内全部物品", "不捡勾选物品"],
-      value.Mode == FilterMode.Off ? 1 : value.Mode == FilterMode.Exclude ? 2 : 0, 170);
+      value.Mode == FilterMode.All ? 1 : value.Mode == FilterMode.Exclude ? 2 : 0, 170);
     // Ticking an item has no effect while index 1 (everything in range) is chosen, so the mode
     // switches to picking only ticked items.
     ground.SelectionChanged += () => {
@@ -63,7 +63,7 @@ public sealed class PickupEditor : UserControl {
       if (bag.SelectedIds.Length > 0
           && mode.SelectedIndex == 1) mode.SelectedIndex = 0;
     };
-    radius = Ui.Number(value.Radius, 1, 500, 75);
+    radius = Ui.Number((decimal)value.Radius, 1, 500, 75);
     gap = Ui.Number(value.IntervalMs, 100, 60000, 90);
     var pickers = new TableLayoutPanel {
       Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1,
@@ -90,7 +90,7 @@ public sealed class PickupEditor : UserControl {
   public void Commit() {
     settings.PreferBulk = preferBulk.Checked;
     settings.Enabled = enabled.Checked;
-    settings.Mode = mode.SelectedIndex == 1 ? FilterMode.Off
+    settings.Mode = mode.SelectedIndex == 1 ? FilterMode.All
       : mode.SelectedIndex == 2 ? FilterMode.Exclude : FilterMode.Include;
     settings.Radius = (double)radius.Value;
     settings.IntervalMs = (int)gap.Value;

@@ -7,7 +7,7 @@ public record ActionResult(ResultCode Code, string Message)
     /// Cancelled counts as success as well as Completed, so a cancelled action does not report as a
     /// failure.
     /// </summary>
-    public bool Ok => Code is ResultCode.Completed or ResultCode.Cancelled;
+    public bool Ok => Code is ResultCode.Completed or ResultCode.Canceled;
     public static ActionResult Done(string s = "完成") => new(ResultCode.Completed, s);
     public static ActionResult Missing(string s) => new(ResultCode.Unsupported, s);
 }
@@ -96,6 +96,6 @@ public static class AppFiles
         // fallback.
         try { return new System.Text.UTF8Encoding(false, true).GetString(bytes).TrimStart('\uFEFF'); } catch { return System.Text.Encoding.GetEncoding(936).GetString(bytes); }
     }
-    public static JsonSerializerOptions Json = new() { WriteIndented = true, PropertyNameCaseInsensitive = true, IncludeFields = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    public static JsonSerializerOptions Json = new() { WriteIndented = true, PropertyNameCaseInsensitive = true, IncludeFields = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping, Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } };
 
 }

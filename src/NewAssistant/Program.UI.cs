@@ -52,7 +52,7 @@ public sealed class RuleEditor : UserControl
         // because the handler only runs on later changes.
         subject.SelectedIndexChanged += (_,_) => player.Enabled = subject.SelectedIndex == (int)SubjectType.Player;player.Enabled = false;
         // State rules always watch the host.
-        if (type == TriggerType.State) { subject.SelectedIndex = (int)SubjectType.Host; subject.Enabled = false; }
+        if (type == TriggerType.State) { subject.SelectedIndex = (int)SubjectType.Self; subject.Enabled = false; }
         if (type == TriggerType.Timer) { subject.Enabled = false; player.Visible = false; }
         grid.SelectionChanged += (_,_) => LoadSelected(); RefreshGrid();
     }

@@ -119,7 +119,7 @@ internal sealed class PilotDevice:IDisposable{
             var publicKey=signer.ExportSubjectPublicKeyInfo();
             PublicKey=PilotProof.Base64Url(publicKey);
             Id=PilotProof.Digest(publicKey);
-        }catch(CryptographicException exception){
+        }catch(Exception exception)when(exception is CryptographicException or PlatformNotSupportedException or NotImplementedException){
             throw new IOException("无法打开当前 Windows 用户的 Prisafen 设备密钥，请联系管理员。",exception);
         }
     }

@@ -22,7 +22,7 @@ public sealed class RuleTransferEditor : UserControl
 
     public RuleTransferEditor(List<Rule> list, TriggerType type, Func<Snapshot> read, Action save)
     {
-        if (type is not (TriggerType.ResourceInt or TriggerType.State)) throw new ArgumentOutOfRangeException(nameof(type));
+        if (type is not (TriggerType.Resource or TriggerType.State)) throw new ArgumentOutOfRangeException(nameof(type));
         rules = list; trigger = type; this.save = save; Dock = DockStyle.Fill; BackColor = SD.Color.White;
         Choices = new(read, true);
         Choices.TransferRequested += action => HandleEdit(() => TryAddAction(action));
@@ -41,7 +41,7 @@ public sealed class RuleTransferEditor : UserControl
             conditionControls.Add(Ui.Row(resource, comparison, threshold, unit, Ui.Label("时")));
         }
         conditionControls.Add(Ui.Row(Ui.Label("触发间隔"), interval, Ui.Label("秒"),
-            Ui.Button("保存条件", () => SaveCondition(), accent: true)));
+            Ui.Button("保存条件", () => SaveCondition(), primary: true)));
         conditionControls.Add(feedback);
         var actionSource = new Panel { Dock = DockStyle.Fill, Margin = new(0, 8, 10, 0) };
         var detail = Sport.Section(null, new SportStack([.. conditionControls], 2));
@@ -113,7 +113,7 @@ public sealed class RuleTransferEditor : UserControl
     }
     void NormalizeResourceControls()
     {
-        if (trigger != TriggerType.ResourceInt) return;
+        if (trigger != TriggerType.Resource) return;
         loadingDraft = true;
         try
         {
@@ -131,7 +131,7 @@ public sealed class RuleTransferEditor : UserControl
         var condition = CurrentCondition();
         if (condition.Subject == SubjectType.Player && condition.PlayerId <= 0)
         { SetFeedback("请填写要监测的玩家 ID。", true); return false; }
-        if (trigger == TriggerType.ResourceInt && condition.Percent && condition.Threshold > 100)
+        if (trigger == TriggerType.Resource && condition.Percent && condition.Threshold > 100)
         { SetFeedback("百分比请填写 0 到 100。", true); return false; }
         savedCondition = condition;
         RefreshExcluded(); SetFeedback(SavedHint()); return true;
@@ -229,7 +229,7 @@ public sealed class RuleTransferEditor : UserControl
         var condition = savedCondition;
         return condition is not null && rule.Trigger == trigger && rule.Subject == condition.Subject &&
             (rule.Subject != SubjectType.Player || rule.PlayerId == condition.PlayerId) &&
-            (trigger != TriggerType.ResourceInt || (rule.Resource == condition.Resource && rule.Compare == condition.Compare &&
+            (trigger != TriggerType.Resource || (rule.Resource == condition.Resource && rule.Compare == condition.Compare &&
                 rule.Percent == condition.Percent && rule.Threshold == condition.Threshold)) &&
             (trigger != TriggerType.State || (rule.StateBit == condition.StateBit && rule.Exists == condition.Exists));
     }

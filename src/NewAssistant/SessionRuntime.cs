@@ -736,7 +736,7 @@ public sealed class SessionRuntime:IDisposable{
  }
  private void RequireRoleSettings(ModuleId module,Snapshot? state=null)
  {
-  if(!requireRoleSettings||Mode==RunMode.Replay||module is not(ModuleId.Protection or ModuleId.Fight or ModuleId.Pickup))return;
+  if(!requireRoleSettings||Mode==RunMode.Replay||module is not(ModuleId.Protection or ModuleId.Fight))return;
   var role=settingsRole;var sample=state??Current;
   if(role is null||sample.RoleId!=role.RoleId||string.IsNullOrEmpty(BoundGameRoot)||RoleSettingsIdentity.NormalizeRoot(BoundGameRoot)!=role.ClientRoot)
    throw new InvalidOperationException("正在载入此角色的专属设置，请稍后再启动");
@@ -756,6 +756,7 @@ public sealed class SessionRuntime:IDisposable{
  private sealed class RuntimeCraftBackend(SessionRuntime owner):ICraftingBackend
  {
   public Task<CraftingSample> Read(CancellationToken token)=>owner.ReadCraftingAsync(token);
+  public Task Delay(int ms,CancellationToken token)=>Task.Delay(ms,token);
   public Task<ActionResult> Send(string kind,string[] args,CraftingSample expected,CancellationToken token)
    =>Task.Run(()=>
    {

@@ -248,7 +248,7 @@ internal sealed class StarAccount : IDisposable {
             HttpCompletionOption.ResponseHeadersRead, cancellation);
         if (!response.IsSuccessStatusCode)
             throw new CloudRequestException(response.StatusCode);
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellation);
+        using var stream = await response.Content.ReadAsStreamAsync(cancellation);
         // Read one byte past the bound; an oversized health body is rejected.
         byte[] body = new byte[1025];
         int length = await stream.ReadAtLeastAsync(body, body.Length,
@@ -284,7 +284,7 @@ internal sealed class StarAccount : IDisposable {
             // A declared length over the limit is rejected before any body is read.
             if (response.Content.Headers.ContentLength is > 12288)
                 throw InvalidProfile();
-            await using var profileStream = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using var profileStream = await response.Content.ReadAsStreamAsync(timeout.Token);
             // Same bounded window: absent or false Content-Length metadata
             // cannot force allocation of an unbounded JSON body.
             byte[] profileBytes = new byte[12289];

@@ -35,7 +35,7 @@ internal interface ICraftingBackend
 {
     System.Threading.Tasks.Task<CraftingSample> Read(CancellationToken token);
     System.Threading.Tasks.Task<ActionResult> Send(string kind, string[] args, CraftingSample expected, CancellationToken token);
-    System.Threading.Tasks.Task Delay(int ms, CancellationToken token) => Task.Delay(ms, token);
+    System.Threading.Tasks.Task Delay(int ms, CancellationToken token);
 }
 
 internal sealed class CraftingRunner(ICraftingBackend backend, Action<string> status, Action<Guid, int, string>? progress = null)

@@ -47,11 +47,11 @@ internal sealed class RecordingKeyboardInput : IDisposable
         // Bytes 24 to 39 hold RAWKEYBOARD. The virtual-key code sits at offset 30 and the flags at
         // offset 26.
         var keyCode = BitConverter.ToUInt16(data, 30);
-        bool down = (BitConverter.ToUInt16(data, 26) & 1) != 0;
+        bool released = (BitConverter.ToUInt16(data, 26) & 1) != 0;
         // Modifier bits are Alt=1, Ctrl=2, Shift=4, read from the live key state. Ctrl+Shift gives
         // 6.
         int modifiers = ((GetAsyncKeyState(17) & 0x8000) != 0 ? 2 : 0) | ((GetAsyncKeyState(18) & 0x8000) != 0 ? 1 : 0) | ((GetAsyncKeyState(16) & 0x8000) != 0 ? 4 : 0);
-        var completed = assembler.Feed(keyCode, down, Environment.TickCount64, modifiers);
+        var completed = assembler.Feed(keyCode, released, Environment.TickCount64, modifiers);
         if (completed == null)
             return;
         // At 1024 queued gestures, new ones are dropped until Drain.
