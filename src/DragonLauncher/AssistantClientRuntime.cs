@@ -56,6 +56,8 @@ internal sealed class AssistantClientBuild
     public string Name { get; set; } = "";
     public string SkillHash { get; set; } = "";
     public bool New10703 { get; set; }
+    /// <summary>A V1199 build, bound read-only through V1199RoleAdapter.</summary>
+    public bool V1199 { get; set; }
     public long AddressShift { get; set; }
     public ulong GlobalPointerRva { get; set; }
     public ulong InventoryVtableRva { get; set; }
