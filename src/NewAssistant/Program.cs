@@ -16,6 +16,7 @@ internal static class Program
         using var account = new StarAccount();
         using (var dialog = new AccountDialog(account, true))
             if (dialog.ShowDialog() != DialogResult.OK) return 0;
+        Application.Run(new MainWindow(new SessionRuntime(config, account), config, account));
         return 0;
     }
 }

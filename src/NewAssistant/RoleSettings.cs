@@ -71,6 +71,12 @@ sealed class RoleSettingsStore(string folder)
         return stored.Settings;
     }
 
+    internal void Save(RoleSettingsIdentity id, RoleSettings settings, string roleName)
+        => AppFiles.Save(FileName(id), new StoredRoleSettings
+        {
+            RoleId = id.RoleId, ClientRoot = id.ClientRoot, RoleName = roleName ?? "", SavedAt = DateTimeOffset.Now, Settings = settings
+        });
+
     internal void PreserveUnassigned(AssistantConfig config)
     {
         Directory.CreateDirectory(folder);

@@ -32,11 +32,42 @@ internal sealed record V1199FollowSample(string Session, int MapId, V1199FollowT
 
 internal sealed record V1199MonsterPlan(Entity[] Candidates, Entity? Preferred);
 
+/// <summary>Which monster the V1199 fight goes for, and what it does next, from one survey.</summary>
 internal static class V1199MonsterPicker
 {
-    internal static V1199MonsterPlan Build(V1199MonsterSurvey? survey, V1199MonsterSettings settings) => throw new NotImplementedException();
-    internal static string SkillName(V1199MonsterSurvey? survey, int id) => throw new NotImplementedException();
-    internal static string DescribeNext(V1199MonsterSurvey? survey, V1199MonsterSettings settings, V1199MonsterPlan plan) => throw new NotImplementedException();
+    /// <summary>
+    /// Candidates are the live monsters that pass the filter within the radius of the map's fixed
+    /// centre (or of the role), nearest to the role first. The game's current target is kept while
+    /// it stays a candidate.
+    /// </summary>
+    internal static V1199MonsterPlan Build(V1199MonsterSurvey? survey, V1199MonsterSettings settings)
+    {
+        if (survey?.Position is not { Valid: true } position || survey.Monsters is null) return new([], null);
+        var center = settings.CenterFor(survey.MapId) ?? position;
+        var candidates = survey.Monsters
+            .Where(m => !m.Dead && m.Hp > 0 && m.Position is { Valid: true } && !string.IsNullOrWhiteSpace(m.Name)
+                && AutomationEngine.MatchFilter(m, settings.Mode, settings.Names) && m.Position.Distance(center) <= settings.Radius)
+            .OrderBy(m => m.Position.Distance(position)).ThenBy(m => m.Id).ToArray();
+        var kept = survey.Selected.Kind == V1199TargetKind.Monster ? candidates.FirstOrDefault(m => m.Id == survey.Selected.Id) : null;
+        return new(candidates, kept ?? candidates.FirstOrDefault());
+    }
+
+    internal static string SkillName(V1199MonsterSurvey? survey, int id)
+        => survey?.Skills?.FirstOrDefault(s => s.Id == id && !string.IsNullOrWhiteSpace(s.Name))?.Name ?? SkillCatalog.Name(id);
+
+    /// <summary>The first ready skill in the page's order, or 0 when none is ready.</summary>
+    internal static int ReadySkill(V1199MonsterSurvey survey, V1199MonsterSettings settings)
+        => settings.SkillIds.FirstOrDefault(id => survey.Skills?.Any(s => s.Id == id && s.Level > 0 && s.CooldownMs == 0) == true);
+
+    internal static string DescribeNext(V1199MonsterSurvey? survey, V1199MonsterSettings settings, V1199MonsterPlan plan)
+    {
+        if (survey?.Position is null || survey.Monsters is null) return "等待读取怪物和技能。";
+        if (plan.Preferred is not { } target) return settings.Patrol ? "下一步：在范围内巡找怪物。" : "下一步：等待范围内出现怪物。";
+        if (survey.Selected.Kind != V1199TargetKind.Monster || survey.Selected.Id != target.Id) return "下一步：选中 " + target.Name;
+        var skill = ReadySkill(survey, settings);
+        return skill != 0 ? $"下一步：{SkillName(survey, skill)} → {target.Name}"
+            : settings.NormalAttack ? "下一步：普通攻击 → " + target.Name : "下一步：等待技能冷却。";
+    }
 }
 
 internal sealed class V1199FightCycle

@@ -1,30 +1,47 @@
 namespace NewAssistant.Tests;
 
-/// <summary>Runs a form on its own STA thread with a message loop, drives it with a script, then closes it.</summary>
+/// <summary>
+/// One STA thread with a message loop for every form the tests open (Mono's WinForms keeps one
+/// desktop connection), driving each form with a script and closing it afterwards.
+/// </summary>
 internal static class WinFormsHost
 {
-    internal static void Run(Func<Form> create, Func<Form, Task> script, int timeoutMs = 30000)
+    private static readonly Lazy<Control> Pump = new(() =>
     {
-        Exception? failure = null;
+        Control? pump = null;
+        var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            try
-            {
-                using var form = create();
-                form.Shown += async (_, _) =>
-                {
-                    try { await script(form); }
-                    catch (Exception ex) { failure = ex; }
-                    finally { form.DialogResult = DialogResult.Cancel; form.Close(); }
-                };
-                Application.Run(form);
-            }
-            catch (Exception ex) { failure ??= ex; }
-        });
+            pump = new Control();
+            pump.CreateControl();
+            _ = pump.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
-        Assert.True(thread.Join(timeoutMs), "the form did not finish in time");
-        if (failure is not null) throw new AggregateException(failure);
+        ready.Wait();
+        return pump!;
+    });
+
+    internal static void Run(Func<Form> create, Func<Form, Task> script, int timeoutMs = 30000)
+    {
+        var done = new TaskCompletionSource<bool>();
+        Pump.Value.BeginInvoke(new Action(async () =>
+        {
+            Form? form = null;
+            try
+            {
+                form = create();
+                form.Show();
+                await Task.Delay(200);
+                await script(form);
+                done.TrySetResult(true);
+            }
+            catch (Exception ex) { done.TrySetException(ex); }
+            finally { form?.Close(); form?.Dispose(); }
+        }));
+        Assert.True(done.Task.Wait(timeoutMs), "the form did not finish in time");
     }
 
     /// <summary>Waits on the UI thread, letting the message loop run, until the condition holds.</summary>

@@ -1,0 +1,89 @@
+namespace NewAssistant.Tests;
+
+[Collection("desktop")]
+public class MainWindowTests
+{
+    static void WithWindow(AssistantConfig config, Func<MainWindow, Drill, Task> script)
+    {
+        using var drill = new Drill(config);
+        WinFormsHost.Run(() => new MainWindow(drill.Runtime, config), form => script((MainWindow)form, drill), 60000);
+    }
+
+    /// <summary>Opens the page from the navigation, as a click there does, and returns its body.</summary>
+    static Control Page(MainWindow window, string title)
+    {
+        WinFormsHost.Find<SportNavigation>(window).SelectedIndex = window.Pages.ToList().FindIndex(p => p.Title == title);
+        return window.Pages.Single(p => p.Title == title).Page;
+    }
+
+    [Fact]
+    public void OpensWithEveryPageAndFollowsTheDrill()
+    {
+        WithWindow(new AssistantConfig(), async (window, drill) =>
+        {
+            Assert.Equal(["角色与设置", "保护反应", "状态反应", "自动挂机", "状态技能", "本机跟随", "定时动作", "自动喊话", "脚本", "装备工作区"],
+                window.Pages.Select(p => p.Title));
+            await WinFormsHost.Until(() => WinFormsHost.All(window).OfType<Label>().Any(l => l.Text == "演练角色  ·  ID 1001"));
+            var hold = Environment.GetEnvironmentVariable("HOLD_MS");
+            if (hold is not null) await Task.Delay(int.Parse(hold));
+        });
+    }
+
+    [Fact]
+    public void AProtectionRuleAddedInTheEditorReachesTheRuntimeAndFires()
+    {
+        var config = new AssistantConfig();
+        WithWindow(config, async (window, drill) =>
+        {
+            var editor = WinFormsHost.Find<RuleTransferEditor>(Page(window, "保护反应"));
+            var threshold = WinFormsHost.All(editor).OfType<NumericUpDown>().First(n => n.Value == 50);
+            threshold.Value = 80;
+            Assert.True(editor.SaveCondition());
+            Assert.True(editor.TryAddAction(new Response { Type = ResponseType.Item, Id = 3001, Name = "金疮药" }));
+            WinFormsHost.Find<Button>(Page(window, "保护反应"), b => b.Text == "启动").PerformClick();
+            await WinFormsHost.Until(() => drill.Runtime.Current.Hp == 3400);
+            await WinFormsHost.Until(() => window.LogBox.Text.Contains("保护反应 · 自身生命小于 80%：已使用 金疮药"));
+        });
+        Assert.Equal(80, config.Protection.Single().Threshold);
+        Assert.Equal(80, AppFiles.Read(Program.ConfigPath, new AssistantConfig()).Protection.Single().Threshold);
+    }
+
+    [Fact]
+    public void StartingTheFightPageWithNothingTickedShowsTheRefusal()
+    {
+        WithWindow(new AssistantConfig(), async (window, drill) =>
+        {
+            WinFormsHost.Find<Button>(Page(window, "自动挂机"), b => b.Text == "启动").PerformClick();
+            await WinFormsHost.Until(() => window.LogBox.Text.Contains("请先勾选挂机怪物"));
+            Assert.False(drill.Runtime.IsActive(ModuleId.Fight));
+        });
+    }
+
+    [Fact]
+    public void TheFightHotkeyTogglesAutoFight()
+    {
+        var backend = new FakeHotkeys();
+        var hotkeys = new GameWindowHotkeys(new FightHotkeySettings(), () => true, backend);
+        hotkeys.Attach(1);
+        hotkeys.RefreshScope();
+        var f10 = (long)Keys.F10 << 16;
+        Assert.Equal(GameWindowHotkeyAction.None, hotkeys.Resolve(0x2000, f10 | 2));
+        var config = new AssistantConfig { Fight = new FightSettings { Mode = FilterMode.All } };
+        WithWindow(config, async (window, drill) =>
+        {
+            window.OnHotkey(hotkeys.Resolve(0x2000, f10));
+            await WinFormsHost.Until(() => drill.Runtime.IsActive(ModuleId.Fight));
+            window.OnHotkey(hotkeys.Resolve(0x2000, f10));
+            await WinFormsHost.Until(() => !drill.Runtime.IsActive(ModuleId.Fight));
+            window.OnHotkey(hotkeys.Resolve(0x3000, (long)Keys.F12 << 16));
+            await WinFormsHost.Until(() => drill.Runtime.Status == "全部功能已停止，绑定保留");
+        });
+    }
+
+    sealed class FakeHotkeys : IHotkeyBackend
+    {
+        public bool Register(nint window, int id, FightHotkeySettings key) => true;
+        public void Unregister(nint window, int id) { }
+        public string Error => "";
+    }
+}
