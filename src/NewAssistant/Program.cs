@@ -4,9 +4,32 @@ internal static class Program
 {
     internal static string ConfigPath => Path.Combine(AppFiles.User, "config.json");
 
+    /// <summary>
+    /// The report options print an offline report as JSON and end: --inspect-data ROOT (the game
+    /// root's data files), --inspect-client EXE (a client build) and --inspect-scripts PATH (a
+    /// script file or folder). They read files only; the program itself starts behind sign-in.
+    /// </summary>
+    internal static bool TryReport(string[] args, TextWriter output)
+    {
+        if (args.Length != 2) return false;
+        object? report = args[0] switch
+        {
+            "--inspect-data" => ClientInspector.InspectData(args[1]),
+            "--inspect-client" => ClientInspector.Inspect(args[1]),
+            "--inspect-scripts" => Directory.Exists(args[1]) ? ScriptCompatibility.InspectFolder(args[1]) : ScriptCompatibility.InspectFile(args[1]),
+            _ => null
+        };
+        if (report is null) return false;
+        output.WriteLine(System.Text.Json.JsonSerializer.Serialize(report, AppFiles.Json));
+        return true;
+    }
+
     [STAThread]
     private static int Main(string[] args)
     {
+        try { if (TryReport(args, Console.Out)) return 0; }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException or NotSupportedException)
+        { Console.Error.WriteLine(ex.Message); return 1; }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
         using var instance = InstallationInstance.Acquire(AppFiles.Root);

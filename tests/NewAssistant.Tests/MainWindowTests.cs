@@ -60,6 +60,17 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void TheCraftingPageShowsTheRefusalOutsideALiveClient()
+    {
+        WithWindow(new AssistantConfig(), async (window, drill) =>
+        {
+            var page = Page(window, "装备工作区");
+            WinFormsHost.Find<Button>(page, b => b.Text == "刷新背包与配方").PerformClick();
+            await WinFormsHost.Until(() => WinFormsHost.All(page).OfType<Label>().Any(l => l.Text == "请先绑定支持装备功能的x64角色"));
+        });
+    }
+
+    [Fact]
     public void TheFightHotkeyTogglesAutoFight()
     {
         var backend = new FakeHotkeys();
