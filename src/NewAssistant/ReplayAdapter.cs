@@ -22,7 +22,7 @@ internal sealed class ReplayAdapter : IGameAdapter
     internal const int SkillDamage = 400;
     internal const double ReachMeters = 10;
     private static readonly HashSet<string> Kinds = new(StringComparer.Ordinal)
-    { "Move", "StopMove", "Select", "Cast", "Genie", "UseItem", "Attack", "Pickup", "PickupAll", "Hello", "Purchase", "ReturnTask", "Chat" };
+    { "Move", "StopMove", "Select", "Cast", "Genie", "UseItem", "Attack", "Pickup", "PickupAll", "Hello", "Purchase", "ReturnTask", "Chat", "CloseWindows" };
     private readonly object gate = new();
     private readonly Snapshot world;
     private readonly ReplayWorld data;
@@ -143,6 +143,9 @@ internal sealed class ReplayAdapter : IGameAdapter
                 if (stack is null) world.Items.Add(stack = new Item { Id = wanted, Name = LootName(wanted), Slot = world.Items.Count });
                 stack.Count += quantity;
                 return ActionResult.Done($"已购买 {stack.Name} ×{quantity}");
+            case "CloseWindows":
+                world.Talking = false; world.TalkingNpcId = 0;
+                return ActionResult.Done("已关闭多余窗口");
             case "ReturnTask":
                 return world.Tasks.Remove(int.Parse(a[0])) ? ActionResult.Done("已交任务 " + a[0]) : new(ResultCode.Rejected, "没有此任务");
             default:

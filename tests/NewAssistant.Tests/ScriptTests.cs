@@ -1,0 +1,114 @@
+using System.Text.Json;
+
+namespace NewAssistant.Tests;
+
+public class ScriptTests
+{
+    static Drill Run(string script, Action<ReplayWorld>? change = null, bool start = true)
+    {
+        var drill = new Drill(new AssistantConfig { ScriptText = script }, change: change);
+        if (start) drill.Runtime.StartModule(ModuleId.Scripts);
+        return drill;
+    }
+
+    [Fact]
+    public void ADrillScriptMovesTalksLoopsAndStops()
+    {
+        using var drill = Run("""
+            // 演练脚本
+            移动到坐标/-3/-4/0
+            对话NPC/药店老板
+            设置变量/循环次数/0
+            [循环起点1]
+            变量运算/循环次数/加/1
+            记录信息/第#循环次数#次 生命<自身血量>
+            判断跳转/#循环次数#/小于/3/循环起点1
+            停止脚本
+            """);
+        drill.Until(() => drill.Runtime.ScriptStatus.StartsWith("脚本已结束"));
+        Assert.Equal("脚本已结束（第9行 停止脚本）", drill.Runtime.ScriptStatus);
+        var role = drill.Runtime.Current;
+        Assert.Equal(new Vec(-3, 0, -4), role.Position);
+        Assert.True(role.Talking);
+        Assert.True(drill.Logged("脚本记录：第3次 生命2600"));
+        Assert.False(drill.Logged("第4次"));
+        Assert.False(drill.Runtime.IsActive(ModuleId.Scripts));
+    }
+
+    [Theory]
+    [InlineData("无条件跳转/2\n记录信息/跳过\n记录信息/到达", "到达", "跳过")]
+    [InlineData("无条件跳转/[终点]\n记录信息/跳过\n[终点]\n记录信息/到达", "到达", "跳过")]
+    [InlineData("标记调用/子程序\n记录信息/返回后\n停止脚本\n[子程序]\n记录信息/子程序中\n标记返回", "返回后", "未定义")]
+    [InlineData("设置变量/甲/7\n变量运算/甲/乘/3\n判断跳转/#甲#/=/21/[对]\n记录信息/错\n[对]\n记录信息/对", "对", "错")]
+    [InlineData("判断跳转/<自身血量>/大于/2000/2\n记录信息/少\n记录信息/多", "多", "少")]
+    public void JumpsCallsVariablesAndExpressions(string script, string reached, string skipped)
+    {
+        using var drill = Run(script);
+        drill.Until(() => !drill.Runtime.IsActive(ModuleId.Scripts) && drill.Logged("脚本记录：" + reached));
+        Assert.False(drill.Logged("脚本记录：" + skipped));
+    }
+
+    [Fact]
+    public void AWaitStaysOnItsLineUntilMet()
+    {
+        using var drill = Run("等待坐标/25/25/0/1\n记录信息/到了");
+        drill.Until(() => drill.Runtime.ScriptStatus.StartsWith("第1行 等待"));
+        Assert.Equal(1, drill.Runtime.ScriptLine);
+        drill.Runtime.Once("Move", ["25", "0", "25"]);
+        drill.Until(() => drill.Logged("脚本记录：到了"));
+    }
+
+    [Fact]
+    public void ACommandTheEngineCannotRunStopsWithItsLine()
+    {
+        using var drill = Run("记录信息/一\n进副本/1/2");
+        drill.Until(() => drill.Runtime.ScriptStatus.StartsWith("第2行："));
+        Assert.False(drill.Runtime.IsActive(ModuleId.Scripts));
+        Assert.Equal("第2行：演练尚未模拟 EnterInstance", drill.Runtime.ScriptStatus);
+        using var unknown = Run("跳舞/一下");
+        unknown.Until(() => unknown.Logged("尚未适配的古叶命令：跳舞"));
+        Assert.False(unknown.Runtime.IsActive(ModuleId.Scripts));
+    }
+
+    [Fact]
+    public void PauseAndSingleStep()
+    {
+        using var drill = Run("记录信息/一\n记录信息/二\n延迟/30\n记录信息/三", start: false);
+        drill.Runtime.StepScript();
+        drill.Until(() => drill.Logged("脚本记录：一"));
+        Thread.Sleep(400);
+        Assert.False(drill.Logged("脚本记录：二"));
+        drill.Runtime.StepScript();
+        drill.Until(() => drill.Logged("脚本记录：二"));
+        drill.Runtime.PauseScript();
+        drill.Until(() => drill.Runtime.ScriptStatus.Contains("延迟 30"));
+        drill.Runtime.PauseScript();
+        drill.Until(() => drill.Runtime.ModuleStatus(ModuleId.Scripts) == "已手动暂停");
+        drill.Runtime.StopModule(ModuleId.Scripts);
+        Assert.False(drill.Logged("脚本记录：三"));
+    }
+
+    [Fact]
+    public void DurationsTakeSecondsByDefault()
+    {
+        Assert.Equal(1500, ScriptEngine.Duration("1.5").TotalMilliseconds);
+        Assert.Equal(500, ScriptEngine.Duration("500毫秒\\").TotalMilliseconds);
+        Assert.Equal(120000, ScriptEngine.Duration("2分钟").TotalMilliseconds);
+        Assert.Throws<InvalidDataException>(() => ScriptEngine.Duration("0"));
+        Assert.Throws<InvalidDataException>(() => ScriptEngine.Duration("abc"));
+    }
+
+    [Fact]
+    public void TheReportOptionPrintsJsonForAScriptFolder()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "scripts-" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(folder, "好.txt"), "移动到坐标/1/2/3\n停止脚本");
+        File.WriteAllText(Path.Combine(folder, "坏.txt"), "跳舞\n标记跳转/无处");
+        var output = new StringWriter();
+        Assert.True(Program.TryReport(["--inspect-scripts", folder], output));
+        using var report = JsonDocument.Parse(output.ToString());
+        Assert.Equal(2, report.RootElement.GetProperty("totalFiles").GetInt32());
+        Assert.Equal(1, report.RootElement.GetProperty("syntaxReady").GetInt32());
+        Assert.False(report.RootElement.GetProperty("executed").GetBoolean());
+    }
+}
