@@ -25,6 +25,7 @@ internal sealed class MainWindow : Form
     private readonly Dictionary<ModuleId, (Button Toggle, Label Status)> moduleControls = [];
     private readonly List<RuleTransferEditor> transferEditors = [];
     private readonly RuleEditor timerEditor;
+    private readonly ScriptPage scripts;
     private readonly HangingEditor hanging;
     private readonly PickupEditor pickup;
     private readonly FightHotkeyEditor hotkeyEditor;
@@ -72,7 +73,8 @@ internal sealed class MainWindow : Form
         timerEditor = new RuleEditor(config.Timers, TriggerType.Timer, read, Save);
         AddModule(ModuleId.Timers, "按间隔执行所选动作。", timerEditor);
         AddModule(ModuleId.Chat, "每行一条消息，按间隔轮流发送。", ChatPage());
-        AddModule(ModuleId.Scripts, "打开脚本库中的脚本，在编辑器中修改后运行。", ScriptPage());
+        scripts = new ScriptPage(runtime, config, Save);
+        AddModule(ModuleId.Scripts, "打开脚本库中的脚本，在编辑器中修改后运行。", scripts);
         AddPage("装备工作区", "精炼、魂石融合与雕刻，需要客户端执行模式。", new CraftingPanel(config.Crafting, runtime, Save));
 
         var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
@@ -108,7 +110,11 @@ internal sealed class MainWindow : Form
     private void AddModule(ModuleId module, string subtitle, Control editor)
     {
         var status = Ui.Label("已停止", 700);
-        var toggle = Ui.Button("启动", () => { if (runtime.IsActive(module)) runtime.StopModule(module); else { Save(); runtime.StartModule(module); } }, true);
+        var toggle = Ui.Button("启动", () =>
+        {
+            if (runtime.IsActive(module)) runtime.StopModule(module);
+            else if (module != ModuleId.Scripts || scripts.Check()) { Save(); runtime.StartModule(module); }
+        }, true);
         moduleControls[module] = (toggle, status);
         var content = new Panel { Dock = DockStyle.Fill };
         editor.Dock = DockStyle.Fill;
@@ -190,19 +196,6 @@ internal sealed class MainWindow : Form
         var panel = new Panel { Dock = DockStyle.Fill };
         panel.Controls.Add(Sport.Card(messages, "喊话内容 · 每行一条"));
         panel.Controls.Add(Ui.Row(Ui.Label("频道"), channel, Ui.Label("间隔（秒）"), interval));
-        return panel;
-    }
-
-    private Control ScriptPage()
-    {
-        var editor = new RichTextBox { Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 10.5f), AcceptsTab = true, WordWrap = false, Text = config.ScriptText };
-        editor.TextChanged += (_, _) => config.ScriptText = editor.Text;
-        var library = new ScriptLibraryPanel(config.ScriptFolder) { Dock = DockStyle.Left, Width = 280 };
-        library.FolderChanged += folder => { config.ScriptFolder = folder; Save(); };
-        library.OpenRequested += file => { editor.Text = AppFiles.Text(file); config.ScriptFile = file; Save(); };
-        var panel = new Panel { Dock = DockStyle.Fill };
-        panel.Controls.Add(new ScriptEditorPanel(editor));
-        panel.Controls.Add(library);
         return panel;
     }
 
@@ -294,6 +287,7 @@ internal sealed class MainWindow : Form
             ControlText.Set(toggle, runtime.IsActive(module) ? "停止" : "启动");
             ControlText.Set(status, runtime.ModuleStatus(module));
         }
+        scripts.Observe();
         hotkeys.RefreshScope();
         hotkeyEditor.Observation(hotkeys.Fight.Status + " · " + hotkeys.StopStatus);
     }

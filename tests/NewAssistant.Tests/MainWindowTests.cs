@@ -71,6 +71,45 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void AScriptOpenedFromTheLibraryRunsToItsEnd()
+    {
+        var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "library-" + Guid.NewGuid().ToString("N"))).FullName;
+        File.WriteAllText(Path.Combine(folder, "补给.txt"), "移动到坐标/-3/-4/0\n对话NPC/药店老板\n停止脚本\n");
+        WithWindow(new AssistantConfig { ScriptFolder = folder }, async (window, drill) =>
+        {
+            var page = Page(window, "脚本");
+            var library = WinFormsHost.Find<ScriptLibraryPanel>(page);
+            var node = WinFormsHost.Find<TreeView>(library).Nodes.Cast<TreeNode>().Single();
+            typeof(ScriptLibraryPanel).GetMethod("Open", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(library, [node]);
+            var script = WinFormsHost.Find<ScriptPage>(page);
+            Assert.StartsWith("移动到坐标/-3/-4/0", script.Editor.Text);
+            Assert.Equal("检查通过，没有发现问题", script.Diagnostics.Items[0]);
+            WinFormsHost.Find<Button>(page, b => b.Text == "启动").PerformClick();
+            await WinFormsHost.Until(() => drill.Runtime.ScriptStatus == "脚本已结束（第3行 停止脚本）");
+            Assert.True(drill.Runtime.Current.Talking);
+        });
+    }
+
+    [Fact]
+    public void RecordingInTheDrillWritesTheRouteIntoTheEditor()
+    {
+        WithWindow(new AssistantConfig(), async (window, drill) =>
+        {
+            var page = Page(window, "脚本");
+            var script = WinFormsHost.Find<ScriptPage>(page);
+            WinFormsHost.Find<Button>(page, b => b.Text == "开始录制").PerformClick();
+            await Task.Delay(600);
+            drill.Runtime.Once("Move", ["-3", "0", "-4"]);
+            await WinFormsHost.Until(() => drill.Runtime.Current.Position.X == -3);
+            drill.Runtime.Once("Hello", [(-2147483392).ToString()]);
+            await WinFormsHost.Until(() => drill.Runtime.Current.Talking);
+            await Task.Delay(900);
+            WinFormsHost.Find<Button>(page, b => b.Text == "结束录制").PerformClick();
+            Assert.Equal("// 路线录制 · 地图 ID 1\n移动到坐标/-3/-4/0\n对话NPC/[药店老板]", script.Editor.Text.Trim());
+        });
+    }
+
+    [Fact]
     public void TheFightHotkeyTogglesAutoFight()
     {
         var backend = new FakeHotkeys();
