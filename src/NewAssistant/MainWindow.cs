@@ -76,6 +76,7 @@ internal sealed class MainWindow : Form
         scripts = new ScriptPage(runtime, config, Save);
         AddModule(ModuleId.Scripts, "打开脚本库中的脚本，在编辑器中修改后运行。", scripts);
         AddPage("装备工作区", "精炼、魂石融合与雕刻，需要客户端执行模式。", new CraftingPanel(config.Crafting, runtime, Save));
+        if (account is not null) AddPage("账号与授权", "登录状态、授权到期、CDK 兑换与更新。", new AccountPage(account, SignInAgain));
 
         var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
         split.Panel1.Controls.Add(body);
@@ -131,6 +132,13 @@ internal sealed class MainWindow : Form
         panel.Controls.Add(regular); panel.Controls.Add(v1199);
         regularOnly.Add(regular); v1199Only.Add(v1199);
         return panel;
+    }
+
+    /// <summary>After signing out, the sign-in dialog comes back; the window closes when it is cancelled.</summary>
+    private void SignInAgain()
+    {
+        using var dialog = new AccountDialog(account!, false);
+        if (dialog.ShowDialog(this) != DialogResult.OK) Close();
     }
 
     private void ShowPage(int index)

@@ -15,7 +15,7 @@ internal sealed class StarAccount : IDisposable {
     /// Redirects are not followed, so a response can never move a signed request to another host.
     /// </summary>
     private readonly HttpClient http = new(new HttpClientHandler { AllowAutoRedirect = false }) {
-        BaseAddress = new Uri("https://assistant-pilot.example/"),
+        BaseAddress = new Uri(CloudReleaseSettings.Endpoint),
         Timeout = TimeSpan.FromSeconds(15)
     };
     private readonly Lazy<PilotDevice> device = new(() => new PilotDevice());
@@ -186,7 +186,7 @@ internal sealed class StarAccount : IDisposable {
         if (p.ServerTime is not { } issued || p.ExpiresAt is not { } expires)
             throw InvalidProfile();
         long untilTicks = PilotProof.LeaseDeadline(p.Lease,
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE9L16Lb7EznB5PAHaBm3z-Em2_l0uaoGIvW2dlPm_p-7cYjYpRFpYkN8iL9CM1jTv2hxVKfFvgQiAUrbYkuAL2g",
+            CloudReleaseSettings.LeasePublicKey,
             username, device.Value.Id, bearer, version, reply.Nonce,
             issued.ToUnixTimeMilliseconds(), expires.ToUnixTimeMilliseconds(),
             reply.StartedAt, Environment.TickCount64);
