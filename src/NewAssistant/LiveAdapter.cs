@@ -40,7 +40,18 @@ internal static class ClientRoleDiscovery
         var path = process.MainModule?.FileName ?? throw new InvalidOperationException("无法读取客户端路径");
         var started = process.StartTime.ToUniversalTime().Ticks;
         if (V1199RecordingClient.FindPath(process, images) is not null)
+        {
+            var probe = new V1199RoleIdentity(process.Id, started, path, 0, "");
+            try
+            {
+                using var client = V1199RoleAdapter.Connect(probe);
+                var sample = client.Read();
+                if (sample.RoleId > 0)
+                    return new(process.Id, started, path, "", sample.RoleId, sample.Name, LocalV1199Role: probe with { RoleId = sample.RoleId, Name = sample.Name });
+            }
+            catch (Exception ex) when (ex is IOException or NotSupportedException or InvalidOperationException) { }
             return new(process.Id, started, path, "", RecordingOnly: true);
+        }
         var root = ClientRoots.FromExecutable(path);
         ClientAddressProfile profile;
         AssistantClientLayout layout;
@@ -58,16 +69,23 @@ internal static class ClientRoleDiscovery
     internal static void VerifySelectedRole(ClientProcessChoice choice, Func<bool> authorized)
     {
         if (!authorized()) throw new InvalidOperationException("星枢账号未获得有效授权");
-        ClientProcessChoice now;
-        try
-        {
-            using var process = System.Diagnostics.Process.GetProcessById(choice.Pid);
-            now = Describe(process, new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase));
-        }
+        System.Diagnostics.Process process;
+        try { process = System.Diagnostics.Process.GetProcessById(choice.Pid); }
         catch (ArgumentException) { throw new IOException("客户端已关闭，请重新刷新角色。"); }
-        if (!choice.SameProcess(now)) throw new IOException("客户端已变更，请重新刷新角色。");
-        if (choice.LocalV1199Role is null && (now.RoleId != choice.RoleId || !now.CanBind))
-            throw new IOException("所选角色已变化，请重新刷新角色。");
+        using (process)
+        {
+            if (process.StartTime.ToUniversalTime().Ticks != choice.StartedAt
+                || !string.Equals(process.MainModule?.FileName, choice.ExecutablePath, StringComparison.OrdinalIgnoreCase))
+                throw new IOException("客户端已变更，请重新刷新角色。");
+            if (choice.LocalV1199Role is { } role)
+            {
+                using var client = V1199RoleAdapter.Connect(role);
+                if (client.Read().RoleId != role.RoleId) throw new IOException("所选角色已变化，请重新刷新角色。");
+                return;
+            }
+            var now = Describe(process, new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase));
+            if (now.RoleId != choice.RoleId || !now.CanBind) throw new IOException("所选角色已变化，请重新刷新角色。");
+        }
     }
 }
 

@@ -26,6 +26,7 @@ internal sealed class V1199PickupPanel : Panel
     private readonly Label result = Ui.Label("", 760);
     private readonly Func<V1199PickupSurvey> scan;
     private readonly Func<V1199MonsterSettings> monsterSettings;
+    private readonly PickupSettings initial;
     private NamedOption[] groundRows = Array.Empty<NamedOption>();
     private NamedOption[] bagRows = Array.Empty<NamedOption>();
     private V1199PickupSurvey? survey;
@@ -38,6 +39,7 @@ internal sealed class V1199PickupPanel : Panel
         Dock = DockStyle.Fill;
         this.scan = scan;
         this.monsterSettings = monsterSettings;
+        initial = settings;
         enabled = Ui.Check("启用自动拾取", settings.Enabled);
         nearbyOnly = Ui.Check("仅近身（最多 3）", settings.LegacyNearbyOnly);
         radius = Ui.Number((decimal)settings.Radius, 1m, 5000m, 100, 1);
@@ -91,6 +93,8 @@ internal sealed class V1199PickupPanel : Panel
     internal PickupSettings Value => new()
     {
         Enabled = enabled.Checked,
+        PreferBulk = initial.PreferBulk,
+        IntervalMs = initial.IntervalMs,
         LegacyNearbyOnly = nearbyOnly.Checked,
         Radius = (double)radius.Value,
         Mode = (FilterMode)Math.Max(0, mode.SelectedIndex),
