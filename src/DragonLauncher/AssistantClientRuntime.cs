@@ -164,22 +164,25 @@ internal static class AssistantTaskRuntime
     /// directly or in one of the first 16 words of the object found there; 0 when there is none.
     /// </summary>
     internal static ulong FindNestedPointer(AssistantProcessMemory memory, ulong root, int offset, ulong vtable)
+        => FindNestedPointer(memory.ReadUInt64, root, offset, vtable);
+
+    /// <summary>The same walk over any reader of 8-byte words; unreadable words count as 0.</summary>
+    internal static ulong FindNestedPointer(Func<ulong, ulong> readWord, ulong root, int offset, ulong vtable)
     {
-        ulong holder = Read(memory, checked(root + (ulong)offset));
+        ulong Read(ulong address)
+        {
+            try { return address == 0 ? 0 : readWord(address); }
+            catch (IOException) { return 0; }
+        }
+        ulong holder = Read(checked(root + (ulong)offset));
         if (holder == 0) return 0;
-        if (Read(memory, holder) == vtable) return holder;
+        if (Read(holder) == vtable) return holder;
         for (ulong slot = 0; slot < 16 * 8; slot += 8)
         {
-            ulong candidate = Read(memory, holder + slot);
-            if (candidate != 0 && Read(memory, candidate) == vtable) return candidate;
+            ulong candidate = Read(holder + slot);
+            if (candidate != 0 && Read(candidate) == vtable) return candidate;
         }
         return 0;
-    }
-
-    private static ulong Read(AssistantProcessMemory memory, ulong address)
-    {
-        try { return memory.ReadUInt64(address); }
-        catch (IOException) { return 0; }
     }
 }
 

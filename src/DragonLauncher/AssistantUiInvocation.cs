@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 using System.Threading;
 
 namespace DragonLauncher;
@@ -76,12 +77,58 @@ internal sealed class AssistantUiInvocation : IDisposable
                 if (call.ProcessId == processId && (owner is null || call.Owner == owner)) call.cancel.Cancel();
     }
 
-    /// <summary>Runs code inside the game process with the parameter block; waits at most timeoutSeconds.</summary>
+    /// <summary>
+    /// Runs code inside the game process on a thread of its own, with the parameter block's address
+    /// as its argument, and waits at most timeoutSeconds. A call cancelled before it starts is not
+    /// made; once started it runs to its end, and only the wait is given up.
+    /// </summary>
     internal void Run(byte[] parameterBlock, byte[] code, int timeoutSeconds)
     {
         Token.ThrowIfCancellationRequested();
-        throw new NotImplementedException("游戏内调用尚未接通");
+        IntPtr process = OpenProcess(0x0002 | 0x0008 | 0x0010 | 0x0020 | 0x0400, false, ProcessId);
+        if (process == IntPtr.Zero) throw new InvalidOperationException("無法開啟遊戲程序（錯誤 " + Marshal.GetLastWin32Error() + "）。");
+        try
+        {
+            int size = parameterBlock.Length + code.Length;
+            IntPtr memory = VirtualAllocEx(process, IntPtr.Zero, (UIntPtr)(uint)size, 0x3000, 0x40);
+            if (memory == IntPtr.Zero) throw new InvalidOperationException("無法在遊戲程序配置記憶體。");
+            bool finished = false;
+            try
+            {
+                IntPtr entry = IntPtr.Add(memory, parameterBlock.Length);
+                if (!WriteProcessMemory(process, memory, parameterBlock, (UIntPtr)(uint)parameterBlock.Length, out _)
+                    || !WriteProcessMemory(process, entry, code, (UIntPtr)(uint)code.Length, out _))
+                    throw new InvalidOperationException("無法寫入遊戲程序。");
+                Token.ThrowIfCancellationRequested();
+                IntPtr thread = CreateRemoteThread(process, IntPtr.Zero, UIntPtr.Zero, entry, memory, 0, out _);
+                if (thread == IntPtr.Zero) throw new InvalidOperationException("無法在遊戲程序執行呼叫。");
+                try
+                {
+                    for (int waited = 0; ; waited += 100)
+                    {
+                        if (WaitForSingleObject(thread, 100) == 0) { finished = true; return; }
+                        if (waited >= timeoutSeconds * 1000) throw new TimeoutException("遊戲內呼叫逾時。");
+                        Token.ThrowIfCancellationRequested();
+                    }
+                }
+                finally { CloseHandle(thread); }
+            }
+            finally
+            {
+                // Memory a call may still be using is left to the game process.
+                if (finished || !Token.IsCancellationRequested) VirtualFreeEx(process, memory, UIntPtr.Zero, 0x8000);
+            }
+        }
+        finally { CloseHandle(process); }
     }
+
+    [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr OpenProcess(uint access, bool inherit, int processId);
+    [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr VirtualAllocEx(IntPtr process, IntPtr address, UIntPtr size, uint type, uint protect);
+    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool VirtualFreeEx(IntPtr process, IntPtr address, UIntPtr size, uint type);
+    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool WriteProcessMemory(IntPtr process, IntPtr address, byte[] buffer, UIntPtr size, out UIntPtr written);
+    [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr CreateRemoteThread(IntPtr process, IntPtr attributes, UIntPtr stack, IntPtr start, IntPtr parameter, uint flags, out uint threadId);
+    [DllImport("kernel32.dll")] private static extern uint WaitForSingleObject(IntPtr handle, uint milliseconds);
+    [DllImport("kernel32.dll")] private static extern bool CloseHandle(IntPtr handle);
 
     public void Dispose()
     {

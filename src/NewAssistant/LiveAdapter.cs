@@ -1,21 +1,166 @@
+using System.Globalization;
 namespace NewAssistant;
 
-/// <summary>只读观察 / 客户端执行: a running game client.</summary>
+/// <summary>
+/// 只读观察 / 客户端执行: a running game client. Reads go through the build's layout from the build
+/// table (an unlisted build is 未适配); the host player is read with the player layout WorldReader
+/// uses. In Live mode each action kind is sent as the client request the decoder knows, through the
+/// client's send function, tagged with the page's owner; a kind with no known request is Missing.
+/// </summary>
 internal sealed class LiveAdapter : IGameAdapter
 {
-    internal LiveAdapter(StarAccount account, int pid, string root, bool live) => throw new NotImplementedException();
-    public string Name => "客户端";
-    public string Detail => Name;
+    private const int PositionOffset = 0x48, HitPointsOffset = 0x96C, MaxHitPointsOffset = 0x9C8, ProfessionOffset = 0xD78, FactionOffset = 0xCB0,
+        HealthFlagsOffset = 0xE00;
+    private const uint DeadFlag = 0x80;
+    private readonly StarAccount account;
+    private readonly int pid;
+    private readonly string root;
+    private readonly bool live;
+    private readonly AssistantGameBinding binding;
+    private AssistantOperationCapture? capture;
+    private ClientRoleIdentity? role;
+
+    internal LiveAdapter(StarAccount account, int pid, string root, bool live)
+    {
+        this.account = account; this.pid = pid; this.root = root; this.live = live;
+        binding = new AssistantGameBinding { Process = System.Diagnostics.Process.GetProcessById(pid), ProcessId = pid, GameRoot = root };
+        AssistantTaskRuntime.Resolve(binding, out _, out _, out _);
+    }
+
+    public string Name => live ? "客户端执行" : "只读观察";
+    public string Detail => Name + " · PID " + pid;
     public bool IsReplay => false;
-    public Snapshot Read() => throw new NotImplementedException();
-    public bool Supports(string kind) => throw new NotImplementedException();
-    public ActionResult Execute(GameAction action, CancellationToken token) => throw new NotImplementedException();
-    internal CraftingSample ReadCrafting() => throw new NotImplementedException();
-    internal void BeginOperationRecording() => throw new NotImplementedException();
-    internal void PulseOperationRecording() => throw new NotImplementedException();
-    internal void EndOperationRecording() => throw new NotImplementedException();
-    internal CapturedClientRequest[] DrainOperationRecording() => throw new NotImplementedException();
-    public void Dispose() { }
+
+    public Snapshot Read()
+    {
+        AssistantTaskRuntime.Resolve(binding, out var module, out var layout, out var image);
+        var profile = ClientAddressProfile.ForPath(module.FileName);
+        using var memory = new AssistantProcessMemory(pid);
+        var identity = ClientRoleIdentity.Read(memory, image, layout, profile) ?? throw new IOException("角色尚未进入游戏世界");
+        role = identity; binding.RoleId = identity.RoleId;
+        var host = memory.ReadBytes(identity.Host, HealthFlagsOffset + 4);
+        var s = new Snapshot
+        {
+            Connected = true, Pid = pid, RoleId = identity.RoleId, Name = identity.ReadName(memory) ?? "", Session = $"{pid}:{identity.Host:X}",
+            Position = new Vec(BitConverter.ToSingle(host, PositionOffset), BitConverter.ToSingle(host, PositionOffset + 4), BitConverter.ToSingle(host, PositionOffset + 8)),
+            Hp = BitConverter.ToInt64(host, HitPointsOffset), MaxHp = BitConverter.ToInt64(host, MaxHitPointsOffset),
+            Profession = BitConverter.ToInt32(host, ProfessionOffset), Faction = BitConverter.ToInt32(host, FactionOffset),
+            Dead = (BitConverter.ToUInt32(host, HealthFlagsOffset) & DeadFlag) != 0, AtMs = Environment.TickCount64,
+            Known = ["Role", "Name", "Position", "Hp"]
+        };
+        WorldReader.Add(memory, identity.Run, image, layout, s, root, profile);
+        s.Known.Add("Monsters");
+        var bag = AssistantLiveInventory.Load(binding);
+        s.Items = [.. bag.AllItems.Select(i => new Item { Id = i.Id, Slot = i.Position, Count = i.Count, Name = i.Name })];
+        s.Known.Add("Inventory");
+        return s;
+    }
+
+    public bool Supports(string kind) => LiveRequests.Knows(kind);
+
+    public ActionResult Execute(GameAction action, CancellationToken token)
+    {
+        token.ThrowIfCancellationRequested();
+        if (!account.HasGrant) return new(ResultCode.Rejected, "星枢账号未获得有效授权");
+        if (!live) return new(ResultCode.Rejected, "只读观察不执行动作");
+        var state = Read();
+        if (action.Session.Length > 0 && action.Session != state.Session) return new(ResultCode.Rejected, "角色已变化");
+        if (action.NpcOnly && PvePolicy.Check(action, state, false) is { } refused) return refused;
+        var packet = LiveRequests.Encode(action.Kind, action.Args, state);
+        if (packet is null) return ActionResult.Missing("客户端尚无此操作的请求格式：" + action.Kind);
+        AssistantTaskRuntime.Resolve(binding, out _, out var layout, out var image);
+        using var memory = new AssistantProcessMemory(pid);
+        var session = memory.ReadUInt64(memory.ReadUInt64(image + layout.GlobalPointerRva) + (ulong)layout.GameSessionOffset);
+        using var invocation = new AssistantUiInvocation(pid, packet.Length, 1);
+        invocation.Run([.. BitConverter.GetBytes(image + layout.SendGameDataFunctionRva), .. BitConverter.GetBytes(session), .. BitConverter.GetBytes(packet.Length), .. packet],
+            NativeBridge.DispatchCode(), 5);
+        return new(ResultCode.Submitted, "已提交 " + action.Kind);
+    }
+
+    internal CraftingSample ReadCrafting() => new(Read(), AssistantLiveInventory.Load(binding), AssistantElementsCatalog.LoadEngraveRecipes(root));
+
+    internal void BeginOperationRecording()
+    {
+        if (role is null) Read();
+        capture?.Dispose();
+        capture = new AssistantOperationCapture(binding);
+    }
+    internal void PulseOperationRecording() => capture?.Pulse();
+    internal void EndOperationRecording() { capture?.Dispose(); capture = null; }
+    internal CapturedClientRequest[] DrainOperationRecording() => capture?.Drain() ?? [];
+    public void Dispose() { EndOperationRecording(); binding.Process.Dispose(); }
+}
+
+/// <summary>The native bridge (BridgeContract.Resource) that calls the client's send function; it ships as an embedded resource.</summary>
+internal static class NativeBridge
+{
+    internal static byte[] DispatchCode()
+    {
+        using var stream = typeof(NativeBridge).Assembly.GetManifestResourceStream(BridgeContract.Resource)
+            ?? throw new NotSupportedException("缺少游戏内调用桥接资源 " + BridgeContract.Resource + "，动作未发送");
+        var code = new byte[stream.Length];
+        stream.ReadExactly(code, 0, code.Length);
+        return code;
+    }
+}
+
+/// <summary>
+/// The client requests the tree knows, read in reverse from RecordedRequestDecoder: each action kind
+/// becomes the packet that decodes back to the same script command.
+/// </summary>
+internal static class LiveRequests
+{
+    private static readonly HashSet<string> Kinds = new("Select Cast Genie Attack UseItem Pickup PickupAll CloseWindows Equip Hello Purchase ReturnTask AcceptTask AbandonTask CompleteTask TaskReward EnterInstance Repair NpcTeleport Sell Teleport ItemTeleport".Split(' '));
+
+    internal static bool Knows(string kind) => Kinds.Contains(kind);
+
+    internal static byte[]? Encode(string kind, string[] a, Snapshot s)
+    {
+        int I(int i, int fallback = 0) => a.Length > i && a[i].Length > 0 ? int.Parse(a[i], CultureInfo.InvariantCulture) : fallback;
+        byte[] Event(ushort code, int x, int y, int z) => [.. BitConverter.GetBytes(code), .. BitConverter.GetBytes(x), .. BitConverter.GetBytes(y), .. BitConverter.GetBytes(z)];
+        byte[] Service(int service, params int[] values) => [.. BitConverter.GetBytes((ushort)37), .. BitConverter.GetBytes(service), .. BitConverter.GetBytes(values.Length * 4), .. values.SelectMany(BitConverter.GetBytes)];
+        byte[] Task(byte action, int task, int step, byte? reward = null)
+            => [.. BitConverter.GetBytes((ushort)49), .. BitConverter.GetBytes(reward is null ? 4 : 5), action, (byte)step, .. BitConverter.GetBytes((ushort)task), .. (reward is { } r ? new[] { r } : [])];
+        return kind switch
+        {
+            "Select" => Event(65523, I(0), 0, 0),
+            "Cast" => Event(65521, I(0), I(1), 0),
+            "Genie" => Event(65526, I(0), I(1), 0),
+            "Attack" => Event(65524, I(0), 0, 0),
+            "UseItem" => Event(65522, I(0), I(1, 1), -1),
+            "Pickup" => Event(65525, I(0), 0, 0),
+            "CloseWindows" => Event(65528, 0, 0, 0),
+            "Equip" => Event(65527, I(0), I(1), I(2)),
+            "PickupAll" => Bulk(s),
+            "Hello" => [.. BitConverter.GetBytes((ushort)35), .. BitConverter.GetBytes(I(0))],
+            "Purchase" => Service(1, [.. new int[8], 1, I(0), I(1), I(2)]),
+            "ReturnTask" => Service(6, I(0), I(1)),
+            "AcceptTask" => Service(7, I(0), I(1), I(2), I(3)),
+            "Repair" => Fix([.. Service(3, I(0)), (byte)I(1), (byte)I(2)], 6),
+            "NpcTeleport" => Service(4, I(0)),
+            "Sell" => Service(2, [1, I(0), I(2), I(1), I(3)]),
+            "AbandonTask" => Task(2, I(0), I(1)),
+            "CompleteTask" => Task(1, I(0), I(1)),
+            "TaskReward" => Task(18, I(0), I(1), (byte)I(2)),
+            "EnterInstance" => [.. BitConverter.GetBytes((ushort)86), .. BitConverter.GetBytes(I(0)), .. BitConverter.GetBytes(I(1))],
+            "Teleport" => Item(14351, I(0)),
+            "ItemTeleport" => Item(I(0), I(1)),
+            _ => null
+        };
+    }
+
+    /// <summary>Sets the payload length field (at 6) after bytes were added past the service's ints.</summary>
+    private static byte[] Fix(byte[] packet, int at) { BitConverter.GetBytes(packet.Length - 10).CopyTo(packet, at); return packet; }
+
+    private static byte[] Item(int item, int argument) => [.. BitConverter.GetBytes((ushort)109), 0, 0, 0, .. BitConverter.GetBytes(1), .. BitConverter.GetBytes(item), .. BitConverter.GetBytes(argument)];
+
+    /// <summary>One-key pickup lists the drops within reach: each an id and its template.</summary>
+    private static byte[]? Bulk(Snapshot s)
+    {
+        var drops = s.Entities.Where(e => e.Kind == "掉落" && !e.Dead && e.Position.Distance(s.Position) <= 10).Take(255).ToList();
+        if (drops.Count == 0) return null;
+        return [.. BitConverter.GetBytes((ushort)184), .. BitConverter.GetBytes(drops.Count), .. drops.SelectMany(d => BitConverter.GetBytes(d.Id).Concat(BitConverter.GetBytes(d.TemplateId)))];
+    }
 }
 
 /// <summary>Lists the running game clients with their role, and checks a choice again before binding.</summary>

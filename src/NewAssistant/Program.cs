@@ -15,13 +15,24 @@ internal static class Program
         object? report = args[0] switch
         {
             "--inspect-data" => ClientInspector.InspectData(args[1]),
-            "--inspect-client" => ClientInspector.Inspect(args[1]),
+            "--inspect-client" => InspectClient(args[1]),
             "--inspect-scripts" => Directory.Exists(args[1]) ? ScriptCompatibility.InspectFolder(args[1]) : ScriptCompatibility.InspectFile(args[1]),
             _ => null
         };
         if (report is null) return false;
         output.WriteLine(System.Text.Json.JsonSerializer.Serialize(report, AppFiles.Json));
         return true;
+    }
+
+    /// <summary>A build the table does not list is reported 未适配, with the hash that was looked up.</summary>
+    private static object InspectClient(string path)
+    {
+        try { return ClientInspector.Inspect(path); }
+        catch (NotSupportedException ex)
+        {
+            var full = Path.GetFullPath(path);
+            return new { path = full, sha256 = AssistantClientBuilds.HashFile(full), whitelisted = false, profile = "未适配", error = ex.Message, liveGameActionsVerified = false };
+        }
     }
 
     [STAThread]
