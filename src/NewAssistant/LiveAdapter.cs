@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using System.Globalization;
 namespace NewAssistant;
 
@@ -259,12 +260,37 @@ internal static class V1199RecordingClient
     }
 }
 
+/// <summary>The older archive (version 2.0.2) that V1199 clients ship; its layout has not been checked, so nothing is read from it.</summary>
 internal static class V1199MapNames
 {
-    internal static byte[] ReadEntry(string archive, string wanted) => throw new NotImplementedException();
+    internal static byte[] ReadEntry(string archive, string wanted)
+        => throw new InvalidDataException("V1199 PCK 2.0.2 地图表尚未适配：" + Path.GetFileName(archive));
 }
 
 internal static partial class ClientMapNames
 {
-    internal static string FindElement(string element, int id) => throw new NotImplementedException();
+    /// <summary>
+    /// The name of map id from the client's instance table (configs/instance.txt, loose or inside
+    /// configs.pck): each entry is a line with the id and two quoted texts, its folder and its
+    /// name. Tables are cached by file length and time; "" when the id is not listed.
+    /// </summary>
+    internal static string FindElement(string element, int id)
+    {
+        var loose = Path.Combine(element, "configs/instance.txt");
+        var archive = File.Exists(loose) ? loose : Path.Combine(element, "configs.pck");
+        var info = new FileInfo(archive);
+        if (!info.Exists) return "";
+        lock (gate)
+            if (cache.TryGetValue(archive, out var hit) && hit.length == info.Length && hit.modified == info.LastWriteTimeUtc)
+                return hit.names.GetValueOrDefault(id) ?? "";
+        var text = Decode(archive == loose ? ReadLoose(loose) : ReadEntry(archive, "configs/instance.txt"));
+        var names = new Dictionary<int, string>();
+        var folderNames = new Dictionary<int, string>();
+        foreach (Match line in Regex.Matches(text, "(?m)^\\s*(?<id>[0-9]+)\\s+\"(?<folder>[^\"\\r\\n]*)\"\\s+\"(?<name>[^\"\\r\\n]*)\""))
+            if (int.TryParse(line.Groups["id"].Value, out var entry) && entry > 0 && !names.ContainsKey(entry))
+            { names[entry] = line.Groups["name"].Value.Trim(); folderNames[entry] = line.Groups["folder"].Value.Trim(); }
+        if (names.Count == 0) throw new InvalidDataException("地图表格式未核对");
+        lock (gate) { cache[archive] = (info.Length, info.LastWriteTimeUtc, names); folders[archive] = folderNames; }
+        return names.GetValueOrDefault(id) ?? "";
+    }
 }

@@ -40,7 +40,7 @@ internal sealed class RouteRecorder
             recordedAt = role.Position;
         }
         if (state.NpcDialogName is { } npc && npc != last.NpcDialogName) lines.Add($"对话NPC/[{npc}]");
-        if (state.TargetKnown && state.TargetId != last.TargetId)
+        if (state.TargetStable && state.TargetId != last.TargetId)
             lines.Add(state.TargetId == 0 ? "取消选中" : state.MonsterName is { } monster ? $"选中目标/[{monster}]" : "// 待确认：目标未核对为怪物");
         foreach (var (id, skill) in state.Skills ?? new Dictionary<int, RecordedSkillState>())
             if (skill.RemainingMs > 0 && last.Skills?.GetValueOrDefault(id).RemainingMs is null or 0)

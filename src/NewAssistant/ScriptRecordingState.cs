@@ -3,7 +3,7 @@ namespace NewAssistant;
 internal sealed record ScriptRecordingState(
     UiRoleSnapshot Role,
     bool? Flying,
-    bool TargetKnown,
+    bool TargetStable,
     int TargetId,
     string? MonsterName,
     IReadOnlyDictionary<int, RecordedSkillState>? Skills,
