@@ -573,7 +573,8 @@ public sealed class SessionRuntime:IDisposable{
      {if(!p.Enabled)script.Stop("已停止");else if(pending is not null){script.Load(pending);script.Start();}}
     }
     StopOwnedMovement(p);
-    while(p.Commands.TryDequeue(out var command))command();
+    // Commands wait until a start queued meanwhile has loaded its script (the StepScript race).
+    if(p.Epoch==lastEpoch)while(p.Commands.TryDequeue(out var command))command();
     if(p.Enabled)
     {
      RequireRoleSettings(p.Id);

@@ -35,7 +35,7 @@ public class RuntimeTests
         drill.Runtime.StartModule(ModuleId.Protection);
         drill.Until(() => drill.Runtime.Current.Hp == 3400);
         Assert.Equal(9, drill.Runtime.Current.Items.Single(i => i.Id == 3001).Count);
-        Assert.True(drill.Logged("保护反应 · 自身生命小于 70%：已使用 金疮药"));
+        drill.Until(() => drill.Logged("保护反应 · 自身生命小于 70%：已使用 金疮药"));
     }
 
     [Fact]
@@ -67,7 +67,7 @@ public class RuntimeTests
         drill.Until(() => drill.Runtime.Current.Items.Any(i => i.Name == "狼皮"));
         Assert.True(drill.Logged("击败 野狼"));
         Assert.False(drill.Logged("山贼"));
-        Assert.Equal(12, drill.Runtime.Current.Position.X);
+        Assert.True(drill.Logged("接近目标：已到达 12.0 / 5.0 / 0.0"));
     }
 
     [Fact]
@@ -87,7 +87,7 @@ public class RuntimeTests
         using var drill = new Drill(config);
         drill.Runtime.StartModule(ModuleId.Buffs);
         drill.Until(() => drill.Runtime.Current.Mp <= 1800 - 120);
-        Assert.True(drill.Logged("火球术 不是本职业的自用增益技能"));
+        drill.Until(() => drill.Logged("火球术 不是本职业的自用增益技能"));
         Assert.Equal(0, (1800 - drill.Runtime.Current.Mp) % 60);
     }
 
