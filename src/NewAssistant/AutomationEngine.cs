@@ -171,7 +171,7 @@ internal sealed class AutomationEngine
                 if (!lastSent.ContainsKey(key)) { lastSent[key] = long.MaxValue; log($"状态技能 · {row.Action.Name} 不是本职业的自用增益技能，已跳过"); }
                 continue;
             }
-            if (!Due(key, row.IntervalMs, now) || lastSent.TryGetValue(key, out var at) && at == long.MaxValue) continue;
+            if (!Due(key, row.IntervalMs, now)) continue;
             var message = Fire(row.Action, s, s.RoleId, send, "状态技能");
             if (message is null) continue;
             lastSent[key] = now;
