@@ -20,6 +20,7 @@ internal sealed class LiveAdapter : IGameAdapter
     private readonly AssistantGameBinding binding;
     private AssistantOperationCapture? capture;
     private ClientRoleIdentity? role;
+    private volatile Snapshot? last;
 
     internal LiveAdapter(StarAccount account, int pid, string root, bool live)
     {
@@ -54,6 +55,7 @@ internal sealed class LiveAdapter : IGameAdapter
         var bag = AssistantLiveInventory.Load(binding);
         s.Items = [.. bag.AllItems.Select(i => new Item { Id = i.Id, Slot = i.Position, Count = i.Count, Name = i.Name })];
         s.Known.Add("Inventory");
+        last = s;
         return s;
     }
 
@@ -64,7 +66,8 @@ internal sealed class LiveAdapter : IGameAdapter
         token.ThrowIfCancellationRequested();
         if (!account.HasGrant) return new(ResultCode.Rejected, "星枢账号未获得有效授权");
         if (!live) return new(ResultCode.Rejected, "只读观察不执行动作");
-        var state = Read();
+        // The page's own read loop keeps the snapshot fresh; a stale one is read again.
+        var state = last is { } recent && Environment.TickCount64 - recent.AtMs < 1500 ? recent : Read();
         if (action.Session.Length > 0 && action.Session != state.Session) return new(ResultCode.Rejected, "角色已变化");
         if (action.NpcOnly && PvePolicy.Check(action, state, false) is { } refused) return refused;
         var packet = LiveRequests.Encode(action.Kind, action.Args, state);
