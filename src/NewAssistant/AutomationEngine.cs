@@ -40,6 +40,8 @@ internal sealed class AutomationEngine
         return mode == FilterMode.Include ? listed : !listed;
     }
 
+    private static string[] To(Vec point) => [RuntimeContext.N(point.X), RuntimeContext.N(point.Y), RuntimeContext.N(point.Z)];
+
     private bool Due(string key, int intervalMs, long now) => !lastSent.TryGetValue(key, out var at) || now - at >= intervalMs;
 
     private string Rules(IEnumerable<Rule> rules, Snapshot state, Func<string, string[], string, ActionResult> send, long now, Func<Rule, Snapshot, (bool Met, int Subject)> condition)
@@ -124,13 +126,13 @@ internal sealed class AutomationEngine
             var nearest = monsters.OrderBy(e => e.Position.Distance(s.Position)).FirstOrDefault();
             if (nearest is not null) return "选中 " + nearest.Name + " · " + send("Select", [nearest.Id.ToString()], "挂机选怪").Message;
             if (fight.UseAnchor && fight.ReturnToAnchor && fight.Anchor.Valid && s.Position.Distance(fight.Anchor) > 1)
-                return "返回挂机中心 · " + send("Move", [RuntimeContext.N(fight.Anchor.X), RuntimeContext.N(fight.Anchor.Y), RuntimeContext.N(fight.Anchor.Z)], "返回挂机中心").Message;
+                return "返回挂机中心 · " + send("Move", To(fight.Anchor), "返回挂机中心").Message;
             return "范围内暂无符合条件的怪物";
         }
         var distance = target.Position.Distance(s.Position);
         if (distance > fight.AttackDistance)
             return fight.Approach
-                ? "接近 " + target.Name + " · " + send("Move", [RuntimeContext.N(target.Position.X), RuntimeContext.N(target.Position.Y), RuntimeContext.N(target.Position.Z)], "接近目标").Message
+                ? "接近 " + target.Name + " · " + send("Move", To(target.Position), "接近目标").Message
                 : $"{target.Name} 超出攻击距离 {distance:0.0} 米";
         if (fight.Skills.Enabled)
             foreach (var row in fight.Skills.Actions.Where(r => r.Enabled && r.Action.Id > 0))
@@ -187,7 +189,7 @@ internal sealed class AutomationEngine
         if (!s.TeamPositions.TryGetValue(s.TeamLeaderId, out var leader) || !leader.Valid) return "等待读取队长位置";
         var distance = leader.Distance(s.Position);
         if (distance <= follow.Distance) return $"已在队长 {distance:0.0} 米内";
-        return $"跟随队长 {distance:0.0} 米 · " + send("Move", [RuntimeContext.N(leader.X), RuntimeContext.N(leader.Y), RuntimeContext.N(leader.Z)], "跟随队长").Message;
+        return $"跟随队长 {distance:0.0} 米 · " + send("Move", To(leader), "跟随队长").Message;
     }
 
     private string Chat(ChatSettings chat, Func<string, string[], string, ActionResult> send, long now)

@@ -186,7 +186,7 @@ internal sealed class ScriptEngine
             return Act(line, "CloseWindows", [], c);
         }
         if (LegacyScriptCommands.Action(line.Name, a, c) is { } action) return Act(line, action.Name, action.Arguments, c);
-        if (Service(line.Name, a, s) is { } service) return Act(line, service.Kind, service.Args, c);
+        if (Service(line.Name, a, c) is { } service) return Act(line, service.Kind, service.Args, c);
         throw new NotSupportedException("脚本引擎尚不能执行「" + line.Name + "」");
     }
 
@@ -199,11 +199,13 @@ internal sealed class ScriptEngine
     }
 
     /// <summary>Script commands that map straight to one client request, with their expanded arguments.</summary>
-    private static (string Kind, string[] Args)? Service(string name, string[] a, Snapshot s)
+    private static (string Kind, string[] Args)? Service(string name, string[] a, RuntimeContext c)
     {
+        var s = c.State;
+        // A unit id read from the role is taken as it is; otherwise the nearest live match, a monster or NPC when no kind is named.
         string Unit(string reference, string? kind) => (int.TryParse(reference, out var id) && s.Entities.Any(e => e.Id == id) ? id
-            : s.Entities.Where(e => (kind is null ? e.Kind is "怪物" or "NPC" : e.Kind == kind) && !e.Dead && RuntimeContext.Match(e.Name, reference, e.Id, e.TemplateId))
-                .OrderBy(e => e.Position.Distance(s.Position)).FirstOrDefault()?.Id
+            : (kind is null ? new[] { c.FindEntity(reference, "怪物"), c.FindEntity(reference, "NPC") }.Where(e => e is not null).OrderBy(e => e!.Position.Distance(s.Position)).FirstOrDefault()
+                : c.FindEntity(reference, kind))?.Id
             ?? throw new ScriptConditionPendingException("未侦测到目标：" + reference)).ToString();
         return name switch
         {
