@@ -26,12 +26,12 @@ internal sealed class MainWindow : Form
     private readonly List<RuleTransferEditor> transferEditors = [];
     private readonly RuleEditor timerEditor;
     private readonly ScriptPage scripts;
-    private readonly HangingEditor hanging;
-    private readonly PickupEditor pickup;
+    private HangingEditor hanging;
+    private PickupEditor pickup;
     private readonly FightHotkeyEditor hotkeyEditor;
-    private readonly V1199ProtectionPanel v1199Protection;
-    private readonly V1199MonsterPanel v1199Monsters;
-    private readonly V1199PickupPanel v1199Pickup;
+    private V1199MonsterPanel v1199Monsters;
+    private V1199PickupPanel v1199Pickup;
+    private readonly List<Action> roleSections = [];
     private readonly ListBox teammates = new() { Dock = DockStyle.Fill, IntegralHeight = false };
     private readonly List<Control> regularOnly = [], v1199Only = [];
     private readonly GameWindowHotkeys hotkeys;
@@ -50,21 +50,15 @@ internal sealed class MainWindow : Form
         foreground = new ForegroundChanges(() => BeginInvokeIfAlive(hotkeys.RefreshScope));
 
         AddPage("角色与设置", "绑定客户端角色或离线演练，所有分页共用此绑定。", RolePage());
-        var protectionEditor = new RuleTransferEditor(config.Protection, TriggerType.Resource, read, Save);
-        v1199Protection = new V1199ProtectionPanel(config.V1199Medicine, runtime.SelectV1199Medicine, value => { config.V1199Medicine = value; Save(); });
-        transferEditors.Add(protectionEditor);
-        AddModule(ModuleId.Protection, "生命、真气、元气低于或高于阈值时执行动作。", Swap(protectionEditor, v1199Protection));
-        var statesEditor = new RuleTransferEditor(config.States, TriggerType.State, read, Save);
-        transferEditors.Add(statesEditor);
-        AddModule(ModuleId.States, "角色受到或解除控制状态时执行动作。", statesEditor);
-        hanging = new HangingEditor(config.Fight, read, () => runtime.BoundGameRoot);
-        pickup = new PickupEditor(config.Pickup, read, () => runtime.BoundGameRoot);
+        AddModule(ModuleId.Protection, "生命、真气、元气低于或高于阈值时执行动作。", Swap(RoleSection(() => Transfer(config.Protection, TriggerType.Resource)),
+            RoleSection(() => new V1199ProtectionPanel(config.V1199Medicine, runtime.SelectV1199Medicine, value => { config.V1199Medicine = value; Save(); }))));
+        AddModule(ModuleId.States, "角色受到或解除控制状态时执行动作。", RoleSection(() => Transfer(config.States, TriggerType.State)));
         hotkeyEditor = new FightHotkeyEditor(config.FightHotkey, ApplyHotkey);
-        v1199Monsters = new V1199MonsterPanel(config.V1199Monsters, () => runtime.SurveyV1199Monsters()!, runtime.InspectV1199Target);
-        v1199Pickup = new V1199PickupPanel(config.V1199Pickup, () => runtime.SurveyV1199Pickup()!, () => v1199Monsters.Value);
         var fightTabs = new SportTabs { Dock = DockStyle.Fill };
-        fightTabs.TabPages.AddRange(Tab("挂机设置", hanging), Tab("自动捡物", pickup), Tab("V1199 怪物", Swap(Ui.Note("请先绑定 V1199 角色"), v1199Monsters)),
-            Tab("V1199 捡物", Swap(Ui.Note("请先绑定 V1199 角色"), v1199Pickup)));
+        fightTabs.TabPages.AddRange(Tab("挂机设置", RoleSection(() => hanging = new HangingEditor(config.Fight, read, () => runtime.BoundGameRoot))),
+            Tab("自动捡物", RoleSection(() => pickup = new PickupEditor(config.Pickup, read, () => runtime.BoundGameRoot))),
+            Tab("V1199 怪物", Swap(Ui.Note("请先绑定 V1199 角色"), RoleSection(() => v1199Monsters = new V1199MonsterPanel(config.V1199Monsters, () => runtime.SurveyV1199Monsters()!, runtime.InspectV1199Target)))),
+            Tab("V1199 捡物", Swap(Ui.Note("请先绑定 V1199 角色"), RoleSection(() => v1199Pickup = new V1199PickupPanel(config.V1199Pickup, () => runtime.SurveyV1199Pickup()!, () => v1199Monsters.Value)))));
         var fightBody = new Panel { Dock = DockStyle.Fill };
         fightBody.Controls.Add(fightTabs); fightBody.Controls.Add(hotkeyEditor);
         AddModule(ModuleId.Fight, "按怪物名单在范围内选怪、接近、施放技能或普攻，并拾取名单内掉落。", fightBody);
@@ -122,6 +116,30 @@ internal sealed class MainWindow : Form
         content.Controls.Add(editor);
         content.Controls.Add(Ui.Row(toggle, Ui.Button("保存设置", Save), status));
         AddPage(Labels.Module(module), subtitle, content);
+    }
+
+    private RuleTransferEditor Transfer(List<Rule> rules, TriggerType trigger)
+    {
+        var editor = new RuleTransferEditor(rules, trigger, () => runtime.Current, Save);
+        transferEditors.Add(editor);
+        return editor;
+    }
+
+    /// <summary>A host for a page that edits a role section, built again from the config's objects after a role's settings load.</summary>
+    private Panel RoleSection(Func<Control> build)
+    {
+        var host = new Panel { Dock = DockStyle.Fill };
+        void Fill()
+        {
+            foreach (var old in host.Controls.Cast<Control>().ToList()) old.Dispose();
+            var page = build();
+            page.Dock = DockStyle.Fill;
+            host.Controls.Add(page);
+            Sport.Polish(host);
+        }
+        Fill();
+        roleSections.Add(Fill);
+        return host;
     }
 
     private Control Swap(Control regular, Control v1199)
@@ -283,8 +301,8 @@ internal sealed class MainWindow : Form
         if (current.Session != observedSession)
         {
             observedSession = current.Session;
-            if (current.Connected) { hanging.RefreshLists(); pickup.RefreshLists(); }
             LoadRoleSettings(current);
+            if (current.Connected) { hanging.RefreshLists(); pickup.RefreshLists(); }
         }
         var v1199Role = v1199 ? role : UiRoleSnapshot.Empty;
         v1199Monsters.ObserveBinding(v1199Role); v1199Pickup.ObserveBinding(v1199Role);
@@ -308,7 +326,14 @@ internal sealed class MainWindow : Form
         {
             var identity = RoleSettingsIdentity.Create(runtime.BoundGameRoot, current.RoleId);
             var stored = roles.Load(identity, out var found);
-            if (found) stored.ApplyTo(config);
+            if (found)
+            {
+                stored.ApplyTo(config);
+                transferEditors.Clear();
+                foreach (var rebuild in roleSections) rebuild();
+                hotkeyEditor.LoadValue(config.FightHotkey);
+                hotkeys.Fight.Apply(config.FightHotkey);
+            }
             else { roles.PreserveUnassigned(config); roles.Save(identity, RoleSettings.Capture(config), current.Name); }
             loadedRole = identity;
             runtime.ConfigureRoleSettings(config, identity);

@@ -49,6 +49,28 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void ARealRoleBindLoadsItsOwnSettingsIntoThePages()
+    {
+        var root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"))).FullName;
+        var role = RoleSettingsIdentity.Create(root, 1001);
+        var store = new RoleSettingsStore(Path.Combine(AppFiles.User, "roles"));
+        var potion = new Response { Type = ResponseType.Item, Id = 3001, Name = "金疮药" };
+        store.Save(role, new RoleSettings { Protection = [new Rule { Trigger = TriggerType.Resource, Threshold = 30, Action = potion }] }, "演练角色");
+        var config = new AssistantConfig();
+        WithWindow(config, async (window, drill) =>
+        {
+            drill.Runtime.Bind(System.Diagnostics.Process.GetCurrentProcess().Id, RunMode.Observe, root);
+            await WinFormsHost.Until(() => window.LogBox.Text.Contains("已载入角色专属设置：演练角色"));
+            var editor = WinFormsHost.Find<RuleTransferEditor>(Page(window, "保护反应"));
+            Assert.Equal(1, WinFormsHost.Find<DataGridView>(editor).Rows.Count);
+            Assert.True(editor.SaveCondition());
+            Assert.True(editor.TryAddAction(potion));
+        });
+        Assert.Equal([30, 50], store.Load(role, out _).Protection.Select(r => r.Threshold));
+        Assert.Equal([30, 50], AppFiles.Read(Program.ConfigPath, new AssistantConfig()).Protection.Select(r => r.Threshold));
+    }
+
+    [Fact]
     public void StartingTheFightPageWithNothingTickedShowsTheRefusal()
     {
         WithWindow(new AssistantConfig(), async (window, drill) =>
