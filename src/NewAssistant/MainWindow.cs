@@ -67,7 +67,7 @@ internal sealed class MainWindow : Form
         timerEditor = new RuleEditor(config.Timers, TriggerType.Timer, read, Save);
         AddModule(ModuleId.Timers, "按间隔执行所选动作。", timerEditor);
         AddModule(ModuleId.Chat, "每行一条消息，按间隔轮流发送。", ChatPage());
-        scripts = new ScriptPage(runtime, config, Save);
+        scripts = new ScriptPage(runtime, config, Save, keyboard);
         AddModule(ModuleId.Scripts, "打开脚本库中的脚本，在编辑器中修改后运行。", scripts);
         AddPage("装备工作区", "精炼、魂石融合与雕刻，需要客户端执行模式。", new CraftingPanel(config.Crafting, runtime, Save));
         if (account is not null) AddPage("账号与授权", "登录状态、授权到期、CDK 兑换与更新。", new AccountPage(account, SignInAgain));

@@ -166,7 +166,7 @@ internal sealed class ScriptEngine
             case "启动打怪" or "关闭打怪":
                 (c.ToggleModule ?? throw new NotSupportedException("此脚本不能启停分页"))(ModuleId.Fight, line.Name == "启动打怪");
                 if (line.Name == "关闭打怪") { waiting = state => c.ModuleStopped?.Invoke(ModuleId.Fight) != false; waitingFor = "自动挂机停止"; return 0; }
-                return Next(PendingRetryMs);
+                waiting = state => c.ModuleActive?.Invoke(ModuleId.Fight) != false; waitingFor = "自动挂机启动"; return 0;
             case "检查战斗状态": waiting = state => !state.Fighting && c.ModuleActive?.Invoke(ModuleId.Fight) != true; waitingFor = "战斗结束"; return 0;
             case "清怪":
                 var radius = Num.Get(A(0), 30);
@@ -202,6 +202,7 @@ internal sealed class ScriptEngine
     private static (string Kind, string[] Args)? Service(string name, string[] a, RuntimeContext c)
     {
         var s = c.State;
+        var A0 = a.ElementAtOrDefault(0) ?? "";
         // A unit id read from the role is taken as it is; otherwise the nearest live match, a monster or NPC when no kind is named.
         string Unit(string reference, string? kind) => (int.TryParse(reference, out var id) && s.Entities.Any(e => e.Id == id) ? id
             : (kind is null ? new[] { c.FindEntity(reference, "怪物"), c.FindEntity(reference, "NPC") }.Where(e => e is not null).OrderBy(e => e!.Position.Distance(s.Position)).FirstOrDefault()
@@ -209,7 +210,7 @@ internal sealed class ScriptEngine
             ?? throw new ScriptConditionPendingException("未侦测到目标：" + reference)).ToString();
         return name switch
         {
-            "使用物品" => ("UseItem", a),
+            "使用物品" => ("UseItem", [int.TryParse(A0, out _) ? A0 : c.Item(A0)?.Id.ToString() ?? throw new ScriptConditionPendingException("背包没有此物品：" + A0), .. a.Skip(1)]),
             "选中目标" => ("Select", [Unit(a.ElementAtOrDefault(0) ?? "", null)]),
             "取消选中" => ("Select", ["0"]),
             "使用普攻" => ("Attack", [a.Length > 0 ? Unit(a[0], "怪物") : s.TargetId.ToString()]),

@@ -9,6 +9,7 @@ internal sealed class ScriptPage : UserControl
     private readonly SessionRuntime runtime;
     private readonly AssistantConfig config;
     private readonly Action save;
+    private readonly RecordingKeyboardInput keyboard;
     private readonly RichTextBox editor = new() { Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 10.5f), AcceptsTab = true, WordWrap = false, HideSelection = false };
     private readonly ListBox diagnostics = new() { Dock = DockStyle.Bottom, Height = 96, IntegralHeight = false, Font = Sport.Small };
     private readonly Label status = Ui.Label("已停止", 900);
@@ -17,12 +18,13 @@ internal sealed class ScriptPage : UserControl
     private readonly NumericUpDown repeat = Ui.Number(3, 1, 10000, 80);
     private readonly Button record;
     private readonly System.Windows.Forms.Timer recorder = new() { Interval = 400 };
+    private const int KeySettleMs = 400;
     private RouteRecorder? route;
     private int highlighted = -1;
 
-    internal ScriptPage(SessionRuntime runtime, AssistantConfig config, Action save)
+    internal ScriptPage(SessionRuntime runtime, AssistantConfig config, Action save, RecordingKeyboardInput keyboard)
     {
-        this.runtime = runtime; this.config = config; this.save = save; Dock = DockStyle.Fill;
+        this.runtime = runtime; this.config = config; this.save = save; this.keyboard = keyboard; Dock = DockStyle.Fill;
         editor.Text = config.ScriptText;
         editor.TextChanged += (_, _) => { config.ScriptText = editor.Text; highlighted = -1; };
         var library = new ScriptLibraryPanel(config.ScriptFolder) { Dock = DockStyle.Left, Width = 280 };
@@ -41,7 +43,7 @@ internal sealed class ScriptPage : UserControl
         center.Controls.Add(toolbar);
         Controls.Add(center);
         Controls.Add(library);
-        recorder.Tick += (_, _) => Record();
+        recorder.Tick += (_, _) => Record(KeySettleMs);
     }
 
     internal RichTextBox Editor => editor;
@@ -86,13 +88,14 @@ internal sealed class ScriptPage : UserControl
         if (route is null)
         {
             runtime.BeginOperationRecording();
+            keyboard.Clear();
             route = new RouteRecorder();
             record.Text = "结束录制";
             recorder.Start();
             return;
         }
         recorder.Stop();
-        Record();
+        Record(0);
         runtime.EndOperationRecording();
         var segment = route.Text;
         route = null;
@@ -102,13 +105,14 @@ internal sealed class ScriptPage : UserControl
         editor.Text = RecordingDraft.Join(existing, segment, 1);
     }
 
-    private void Record()
+    /// <summary>Keys are taken once the requests they may have caused (up to 350 ms after them) are captured; at the end, all of them.</summary>
+    private void Record(int keySettleMs)
     {
         if (route is null) return;
         try
         {
             runtime.PulseOperationRecording();
-            route.Observe(runtime.ReadRecordingState(), runtime.DrainFightRecordingTransitions());
+            route.Observe(runtime.ReadRecordingState(), runtime.DrainFightRecordingTransitions(), keyboard.Drain(Environment.TickCount64 - keySettleMs));
             ControlText.Set(status, $"录制中 · 已记录 {route.Count} 行");
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or NotSupportedException) { ControlText.Set(status, "录制等待：" + ex.Message); }

@@ -361,7 +361,7 @@ public sealed class SessionRuntime:IDisposable{
    }
   }finally{adapterGate.ExitWriteLock();}
  }
- public void StartModule(ModuleId m){var page=pages[m];var intent=page.IntentVersion;queue.Enqueue(()=>StartCore(m,intent));}
+ public void StartModule(ModuleId m,Action<string>? refused=null){var page=pages[m];var intent=page.IntentVersion;queue.Enqueue(()=>{try{StartCore(m,intent);}catch(Exception ex){refused?.Invoke(ex.Message);throw;}});}
  public void ToggleModule(ModuleId m)
  {
   var page=pages[m];var intent=page.IntentVersion;
@@ -513,7 +513,7 @@ public sealed class SessionRuntime:IDisposable{
   ?new RuntimeContext{Adapter=new RuntimeAdapter(this),State=s,Config=c,Log=Log,Token=TokenFor(p,epoch),
    ModuleActive=IsActive,
    ModuleStopped=m=>!pages[m].Enabled&&System.Threading.Volatile.Read(ref pages[m].StopMovement)==0&&System.Threading.Volatile.Read(ref pages[m].StoppingMovement)==0,
-   ToggleModule=(m,on)=>{if(on)StartModule(m);else StopModule(m);},ApplyConfig=ApplyConfig,Dispatch=(kind,args,origin)=>Send(p,epoch,s,kind,args,origin)}
+   ToggleModule=(m,on)=>{var line=script.CurrentLine;if(on)StartModule(m,why=>p.Commands.Enqueue(()=>{if(epoch==p.Epoch&&script.Running)script.Stop($"第{line}行：{why}");}));else StopModule(m);},ApplyConfig=ApplyConfig,Dispatch=(kind,args,origin)=>Send(p,epoch,s,kind,args,origin)}
   // Observation scripts get only the read adapter: no ApplyConfig and no Dispatch.
   :new RuntimeContext{Adapter=new ScriptObservationAdapter(s),State=s,Config=c,Log=Log,Token=TokenFor(p,epoch)};
  private sealed class ScriptObservationAdapter(Snapshot sample):IGameAdapter

@@ -71,6 +71,44 @@ public class ScriptTests
     }
 
     [Fact]
+    public void AnItemNamedInAScriptIsUsedAsOneGivenById()
+    {
+        using var drill = Run("使用物品/金疮药\n记录信息/用完");
+        drill.Until(() => drill.Logged("脚本记录：用完"));
+        Assert.True(drill.Logged("第1行 使用物品：已使用 金疮药"));
+        Assert.Equal(9, drill.Runtime.Current.Items.Single(i => i.Id == 3001).Count);
+    }
+
+    [Fact]
+    public void ARefusedFightStartEndsTheScriptAtItsLine()
+    {
+        using var drill = Run("记录信息/一\n启动打怪\n记录信息/二");
+        drill.Until(() => drill.Runtime.ScriptStatus.StartsWith("第2行："));
+        Assert.Equal("第2行：请先勾选挂机怪物", drill.Runtime.ScriptStatus);
+        Assert.False(drill.Runtime.IsActive(ModuleId.Scripts));
+        Assert.False(drill.Logged("脚本记录：二"));
+    }
+
+    [Fact]
+    public void ARecordedKeyIsWrittenInItsPlaceUnlessACapturedRequestStandsForIt()
+    {
+        using var drill = new Drill();
+        var first = ScriptRecordingState.From(drill.Runtime.Current, true);
+        var at = first.Role.AtMs;
+        var moved = first with { Role = first.Role with { AtMs = at + 1000, Position = new Vec(10, 0, 0) } };
+        var route = new RouteRecorder();
+        route.Observe(first, []);
+        route.Observe(moved, []);
+        var escape = new CapturedClientRequest(1, at + 520, 1001, 1, 0, moved.Role.Position, [0xF8, 0xFF]);
+        route.Observe(moved with { Role = moved.Role with { AtMs = at + 2000 }, Operations = [escape] }, [],
+            [RecordedKeyGesture.Parse("Ctrl+F10") with { At = at + 100 }, new RecordedKeyGesture(27, 0, at + 500), new RecordedKeyGesture((int)Keys.F10, 0, at + 600) { FightShortcut = true }]);
+        var lines = route.Text.Split('\n');
+        Assert.Equal("执行组合键/Ctrl+F10", lines[1]);
+        Assert.StartsWith("移动到坐标/10/", lines[2]);
+        Assert.DoesNotContain(lines, line => line.StartsWith("执行组合键/Esc") || line == "执行组合键/F10");
+    }
+
+    [Fact]
     public void PauseAndSingleStep()
     {
         using var drill = Run("记录信息/一\n记录信息/二\n延迟/30\n记录信息/三", start: false);
