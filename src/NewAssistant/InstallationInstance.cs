@@ -114,8 +114,20 @@ internal sealed class InstallationInstance : IDisposable {
     }
   }
 
-  static FileStream OpenExclusive(string file, FileMode mode) =>
-    new(file, mode, FileAccess.ReadWrite, FileShare.None);
+  /// <summary>
+  /// Mono holds FileShare.None only inside one process, so the first byte is locked as well: that
+  /// lock holds across processes, and a held one fails as a lock violation (33).
+  /// </summary>
+  static FileStream OpenExclusive(string file, FileMode mode) {
+    var stream = new FileStream(file, mode, FileAccess.ReadWrite, FileShare.None);
+    try {
+      stream.Lock(0, 1);
+      return stream;
+    } catch {
+      stream.Dispose();
+      throw;
+    }
+  }
 
   static bool IsBusy(IOException error) {
     // The Win32 error code is in the low word of HResult: 32 is a sharing violation, 33 a lock

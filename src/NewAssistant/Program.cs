@@ -43,7 +43,10 @@ internal static class Program
         { Console.Error.WriteLine(ex.Message); return 1; }
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        using var instance = InstallationInstance.Acquire(AppFiles.Root);
+        InstallationInstance instance;
+        try { instance = InstallationInstance.Acquire(AppFiles.Root); }
+        catch (IOException ex) { MessageBox.Show(ex.Message, "星枢助手", MessageBoxButtons.OK, MessageBoxIcon.Warning); return 1; }
+        using var held = instance;
         AppFiles.UseInstance(instance);
         var config = AppFiles.Read(ConfigPath, new AssistantConfig());
         config.Normalize();

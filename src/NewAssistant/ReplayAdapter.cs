@@ -13,6 +13,15 @@ internal sealed class ReplayWorld
     /// <summary>The item templates each monster template drops when killed.</summary>
     public Dictionary<int, int[]> Loot { get; set; } = [];
     public Dictionary<int, string> ItemNames { get; set; } = [];
+    /// <summary>A control state the role has for ForMs at the start of every EveryMs from the binding on.</summary>
+    public ReplayControl? Control { get; set; }
+}
+
+internal sealed class ReplayControl
+{
+    public int State { get; set; }
+    public int EveryMs { get; set; }
+    public int ForMs { get; set; }
 }
 
 internal sealed class ReplayAdapter : IGameAdapter
@@ -28,6 +37,7 @@ internal sealed class ReplayAdapter : IGameAdapter
     private readonly ReplayWorld data;
     private readonly List<(Entity Monster, long DueAt)> respawns = [];
     private int nextDropId = unchecked((int)0xC000_1000);
+    private readonly long startedAt = Environment.TickCount64;
 
     internal static string WorldPath => Path.Combine(AppFiles.Data, "replay-world.json");
 
@@ -58,6 +68,7 @@ internal sealed class ReplayAdapter : IGameAdapter
             var copy = AppFiles.Clone(world);
             copy.Connected = true;
             copy.AtMs = now;
+            if (data.Control is { EveryMs: > 0 } control && (now - startedAt) % control.EveryMs < control.ForMs) copy.States.Add(control.State);
             copy.Known = ["Role", "Name", "Map", "MapName", "Position", "Hp", "Mp", "Chi", "States", "Monsters", "Players", "Team",
                 "Inventory", "FreeSlots", "Cooldown", "Tasks", "TaskInventory", "TaskProgress", "Chat", "TargetHp", "Equipment"];
             return copy;
@@ -102,9 +113,9 @@ internal sealed class ReplayAdapter : IGameAdapter
                 if (skill is null) return new(ResultCode.Rejected, "技能未学习");
                 if (world.Mp < skill.ManaCost) return new(ResultCode.Rejected, "真气不足");
                 var target = int.Parse(a[1]);
-                world.Mp -= skill.ManaCost;
-                if (target == world.RoleId) return ActionResult.Done("已施放 " + skill.Name);
-                return Hit(target, SkillDamage, skill.Name);
+                var cast = target == world.RoleId ? ActionResult.Done("已施放 " + skill.Name) : Hit(target, SkillDamage, skill.Name);
+                if (cast.Ok) world.Mp -= skill.ManaCost;
+                return cast;
             case "Attack":
                 return Hit(int.Parse(a[0]), AttackDamage, "普通攻击");
             case "UseItem":

@@ -39,18 +39,16 @@ public class RuntimeTests
     }
 
     [Fact]
-    public void StateReactionFiresOnlyWhileTheStateIsPresent()
+    public void StateReactionsFollowTheDrillsControlStateAsItComesAndGoes()
     {
-        var rule = new Rule { Trigger = TriggerType.State, StateBit = 5, Exists = true, Action = Item(3002), IntervalMs = 100 };
-        using (var stunned = new Drill(new AssistantConfig { States = [rule] }, change: w => { w.Start.States = [5]; w.Start.Mp = 100; }))
-        {
-            stunned.Runtime.StartModule(ModuleId.States);
-            stunned.Until(() => stunned.Runtime.Current.Mp >= 700);
-        }
-        using var free = new Drill(new AssistantConfig { States = [rule] });
-        free.Runtime.StartModule(ModuleId.States);
-        free.Until(() => free.Runtime.ModuleStatus(ModuleId.States).Contains("监测 1 条规则"));
-        Assert.Equal(10, free.Runtime.Current.Items.Single(i => i.Id == 3002).Count);
+        var asleep = new Rule { Trigger = TriggerType.State, StateBit = 6, Exists = true, Action = Item(3002), IntervalMs = 60000 };
+        var awake = new Rule { Trigger = TriggerType.State, StateBit = 6, Exists = false, Action = Item(3001), IntervalMs = 60000 };
+        using var drill = new Drill(new AssistantConfig { States = [asleep, awake] });
+        drill.Runtime.StartModule(ModuleId.States);
+        drill.Until(() => drill.Logged("已使用 金疮药"));
+        var log = drill.Log.ToList();
+        var potion = log.FindIndex(line => line.Contains("已使用 回气丹"));
+        Assert.InRange(potion, 0, log.FindIndex(line => line.Contains("已使用 金疮药")));
     }
 
     [Fact]
@@ -135,9 +133,11 @@ public class RuntimeTests
     }
 
     [Fact]
-    public void SingleActionRunsOnce()
+    public void SingleActionRunsOnceAndARefusedCastCostsNoMana()
     {
         using var drill = new Drill();
+        drill.Runtime.Once("Cast", ["101", "-2147483645"]);
+        drill.Until(() => drill.Logged("单次操作：目标超出距离"));
         drill.Runtime.Once("Cast", ["180", "1001"]);
         drill.Until(() => drill.Logged("单次操作：已施放 寒冰护甲"));
         drill.Until(() => drill.Runtime.Current.Mp == 1740);
