@@ -188,6 +188,18 @@ internal static class AssistantTaskRuntime
 
 internal static class AssistantPeriodicNative
 {
+    private static readonly HashSet<string> Guarded = new HashSet<string>();
+
+    /// <summary>The guards of the process's build, checked before a call into it: once per process and build.</summary>
+    internal static void RequireGuards(int processId, string executablePath)
+    {
+        var key = processId + "|" + AssistantClientBuilds.HashFile(executablePath);
+        lock (Guarded) if (Guarded.Contains(key)) return;
+        var executable = File.ReadAllBytes(executablePath);
+        ValidateGuards(executable, new AssistantPeImage(executable));
+        lock (Guarded) Guarded.Add(key);
+    }
+
     /// <summary>Checks the code the program calls into against the guards the build table lists.</summary>
     private static void ValidateGuards(byte[] executable, AssistantPeImage image)
     {

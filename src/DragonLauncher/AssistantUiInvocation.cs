@@ -85,6 +85,8 @@ internal sealed class AssistantUiInvocation : IDisposable
     internal void Run(byte[] parameterBlock, byte[] code, int timeoutSeconds)
     {
         Token.ThrowIfCancellationRequested();
+        using (var target = System.Diagnostics.Process.GetProcessById(ProcessId))
+            AssistantPeriodicNative.RequireGuards(ProcessId, target.MainModule?.FileName ?? throw new InvalidOperationException("无法读取游戏主程序模块。"));
         IntPtr process = OpenProcess(0x0002 | 0x0008 | 0x0010 | 0x0020 | 0x0400, false, ProcessId);
         if (process == IntPtr.Zero) throw new InvalidOperationException("無法開啟遊戲程序（錯誤 " + Marshal.GetLastWin32Error() + "）。");
         try

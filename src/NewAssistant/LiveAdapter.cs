@@ -13,6 +13,8 @@ internal sealed class LiveAdapter : IGameAdapter
     private const int PositionOffset = 0x48, HitPointsOffset = 0x96C, MaxHitPointsOffset = 0x9C8, ProfessionOffset = 0xD78, FactionOffset = 0xCB0,
         HealthFlagsOffset = 0xE00;
     private const uint DeadFlag = 0x80;
+    /// <summary>What a read claims: the host player and the bag. WorldReader adds Players when its list is whole; no monster is read.</summary>
+    internal static readonly string[] Reads = ["Role", "Name", "Position", "Hp", "Inventory"];
     private readonly StarAccount account;
     private readonly int pid;
     private readonly string root;
@@ -48,13 +50,11 @@ internal sealed class LiveAdapter : IGameAdapter
             Hp = BitConverter.ToInt64(host, HitPointsOffset), MaxHp = BitConverter.ToInt64(host, MaxHitPointsOffset),
             Profession = BitConverter.ToInt32(host, ProfessionOffset), Faction = BitConverter.ToInt32(host, FactionOffset),
             Dead = (BitConverter.ToUInt32(host, HealthFlagsOffset) & DeadFlag) != 0, AtMs = Environment.TickCount64,
-            Known = ["Role", "Name", "Position", "Hp"]
+            Known = [.. Reads]
         };
         WorldReader.Add(memory, identity.Run, image, layout, s, root, profile);
-        s.Known.Add("Monsters");
         var bag = AssistantLiveInventory.Load(binding);
         s.Items = [.. bag.AllItems.Select(i => new Item { Id = i.Id, Slot = i.Position, Count = i.Count, Name = i.Name })];
-        s.Known.Add("Inventory");
         last = s;
         return s;
     }
@@ -198,7 +198,8 @@ internal static class ClientRoleDiscovery
                 if (sample.RoleId > 0)
                     return new(process.Id, started, path, "", sample.RoleId, sample.Name, LocalV1199Role: probe with { RoleId = sample.RoleId, Name = sample.Name });
             }
-            catch (Exception ex) when (ex is IOException or NotSupportedException or InvalidOperationException) { }
+            catch (NotSupportedException) { return new(process.Id, started, path, ""); }
+            catch (Exception ex) when (ex is IOException or InvalidOperationException) { }
             return new(process.Id, started, path, "", RecordingOnly: true);
         }
         var root = ClientRoots.FromExecutable(path);

@@ -91,6 +91,35 @@ public class LiveClientTests
     }
 
     [Fact]
+    public void AGuardThatDoesNotMatchRefusesBeforeAnyCall()
+    {
+        var bytes = Pe();
+        bytes[0x3FF] = 1;
+        var path = Path.Combine(Path.GetTempPath(), "elementclient-" + Guid.NewGuid().ToString("N") + ".exe");
+        File.WriteAllBytes(path, bytes);
+        var hash = AssistantClientBuilds.HashFile(path);
+        AssistantClientBuilds.Find(hash);
+        var table = (Dictionary<string, AssistantClientBuild>)typeof(AssistantClientBuilds).GetField("table", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        lock (table) table[hash] = new AssistantClientBuild { Sha256 = hash, Guards = { ["1100"] = "C3" } };
+        try { Assert.Equal("客户端代码校验不符：1100", Assert.Throws<InvalidDataException>(() => AssistantPeriodicNative.RequireGuards(4242, path)).Message); }
+        finally { lock (table) table.Remove(hash); }
+        using var call = new AssistantUiInvocation(System.Diagnostics.Process.GetCurrentProcess().Id, 1, 1);
+        Assert.Throws<InvalidDataException>(() => call.Run([], [0xC3], 1));
+    }
+
+    [Fact]
+    public void AWaitOnMonstersStaysPendingOnALiveReadThatHasNone()
+    {
+        var script = new ScriptEngine();
+        script.Load(ScriptDocument.Parse("等待周围无怪/30\n记录信息/清完", ""));
+        script.Start();
+        var live = new RuntimeContext { Adapter = new ReplayAdapter(Drill.World()), State = new Snapshot { Connected = true, RoleId = 1, Known = [.. LiveAdapter.Reads] }, Config = new(), Log = _ => { } };
+        script.Tick(live, true);
+        script.Tick(live, true);
+        Assert.Equal("第1行 等待：等待周围无怪/30", script.Status);
+    }
+
+    [Fact]
     public void NestedPointersAndBucketSizes()
     {
         var memory = new Dictionary<ulong, ulong> { [0x1600] = 0x5000, [0x5000] = 0xAAAA, [0x5008] = 0x7000, [0x7000] = 0xBBBB };
