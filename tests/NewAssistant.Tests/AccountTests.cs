@@ -21,9 +21,10 @@ public class AccountTests
         Assert.Equal("无法连接星枢账号服务，请稍后重试。", notice);
         Assert.False(account.SignedIn);
         Assert.False(account.HasGrant);
-        // The runtime the program would open refuses every binding without the grant.
+        // The runtime the program opens refuses a start without the grant.
         using var runtime = new SessionRuntime(new AssistantConfig(), account);
-        Assert.Equal("尚未绑定", runtime.Status);
+        runtime.StartModule(ModuleId.Chat);
+        Assert.True(SpinWait.SpinUntil(() => runtime.Status.StartsWith("星枢账号未获得有效授权"), 5000), runtime.Status);
     }
 
     [Fact]

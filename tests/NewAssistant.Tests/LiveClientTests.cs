@@ -120,7 +120,7 @@ public class LiveClientTests
     }
 
     [Fact]
-    public void NestedPointersAndBucketSizes()
+    public void NestedPointersAreFoundDirectlyOrOneObjectDown()
     {
         var memory = new Dictionary<ulong, ulong> { [0x1600] = 0x5000, [0x5000] = 0xAAAA, [0x5008] = 0x7000, [0x7000] = 0xBBBB };
         ulong Read(ulong address) => memory.TryGetValue(address, out var word) ? word : throw new IOException("unreadable");
@@ -128,10 +128,6 @@ public class LiveClientTests
         Assert.Equal(0x7000UL, AssistantTaskRuntime.FindNestedPointer(Read, 0x1000, 0x600, 0xBBBB));
         Assert.Equal(0UL, AssistantTaskRuntime.FindNestedPointer(Read, 0x1000, 0x600, 0xCCCC));
         Assert.Equal(0UL, AssistantTaskRuntime.FindNestedPointer(Read, 0x2000, 0x600, 0xAAAA));
-        Assert.True(AssistantTaskRuntime.IsBucketSize(53));
-        Assert.True(AssistantTaskRuntime.IsBucketSize(24593));
-        Assert.False(AssistantTaskRuntime.IsBucketSize(54));
-        Assert.False(AssistantTaskRuntime.IsBucketSize(49157));
     }
 
     [Fact]

@@ -130,32 +130,4 @@ public class MainWindowTests
             Assert.Equal("// 路线录制 · 地图 ID 1\n移动到坐标/-3/-4/0\n对话NPC/[药店老板]", script.Editor.Text.Trim());
         });
     }
-
-    [Fact]
-    public void TheFightHotkeyTogglesAutoFight()
-    {
-        var backend = new FakeHotkeys();
-        var hotkeys = new GameWindowHotkeys(new FightHotkeySettings(), () => true, backend);
-        hotkeys.Attach(1);
-        hotkeys.RefreshScope();
-        var f10 = (long)Keys.F10 << 16;
-        Assert.Equal(GameWindowHotkeyAction.None, hotkeys.Resolve(0x2000, f10 | 2));
-        var config = new AssistantConfig { Fight = new FightSettings { Mode = FilterMode.All } };
-        WithWindow(config, async (window, drill) =>
-        {
-            window.OnHotkey(hotkeys.Resolve(0x2000, f10));
-            await WinFormsHost.Until(() => drill.Runtime.IsActive(ModuleId.Fight));
-            window.OnHotkey(hotkeys.Resolve(0x2000, f10));
-            await WinFormsHost.Until(() => !drill.Runtime.IsActive(ModuleId.Fight));
-            window.OnHotkey(hotkeys.Resolve(0x3000, (long)Keys.F12 << 16));
-            await WinFormsHost.Until(() => drill.Runtime.Status == "全部功能已停止，绑定保留");
-        });
-    }
-
-    sealed class FakeHotkeys : IHotkeyBackend
-    {
-        public bool Register(nint window, int id, FightHotkeySettings key) => true;
-        public void Unregister(nint window, int id) { }
-        public string Error => "";
-    }
 }

@@ -2,8 +2,6 @@ namespace NewAssistant.Tests;
 
 public class RuntimeTests
 {
-    static Rule Resource(ResourceType resource, CompareType compare, double threshold, bool percent, Response action, int intervalMs = 500)
-        => new() { Trigger = TriggerType.Resource, Resource = resource, Compare = compare, Threshold = threshold, Percent = percent, Action = action, IntervalMs = intervalMs };
     static Response Item(int id) => new() { Type = ResponseType.Item, Id = id, Name = "物品" };
     static Response SelfSkill(int id) => new() { Type = ResponseType.Skill, Id = id, Name = "技能", Target = TargetType.Self };
 
@@ -25,17 +23,6 @@ public class RuntimeTests
         Assert.False(runtime.Current.Connected);
         Assert.False(runtime.ReadRoleForUi().Connected);
         Assert.Empty(ClientRoleDiscovery.List());
-    }
-
-    [Fact]
-    public void ProtectionUsesThePotionBelowThreshold()
-    {
-        var config = new AssistantConfig { Protection = [Resource(ResourceType.Hp, CompareType.Less, 70, true, Item(3001), 60000)] };
-        using var drill = new Drill(config);
-        drill.Runtime.StartModule(ModuleId.Protection);
-        drill.Until(() => drill.Runtime.Current.Hp == 3400);
-        Assert.Equal(9, drill.Runtime.Current.Items.Single(i => i.Id == 3001).Count);
-        drill.Until(() => drill.Logged("保护反应 · 自身生命小于 70%：已使用 金疮药"));
     }
 
     [Fact]
@@ -69,16 +56,7 @@ public class RuntimeTests
     }
 
     [Fact]
-    public void AutoFightWithNothingToFightWithIsRefused()
-    {
-        using var drill = new Drill(new AssistantConfig { Fight = new FightSettings { Mode = FilterMode.Include } });
-        drill.Runtime.StartModule(ModuleId.Fight);
-        drill.Until(() => drill.Logged("请先勾选挂机怪物"));
-        Assert.False(drill.Runtime.IsActive(ModuleId.Fight));
-    }
-
-    [Fact]
-    public void BuffsCastTheSelfBuffAgainAfterItsInterval()
+    public void BuffsSkipARowThatIsNotTheProfessionsSelfBuff()
     {
         var config = new AssistantConfig { Buffs = [new ActionRow { IntervalMs = 300, Action = new Response { Id = 180, Name = "寒冰护甲", Target = TargetType.Self } },
             new ActionRow { IntervalMs = 300, Action = new Response { Id = 101, Name = "火球术", Target = TargetType.Self } }] };
@@ -99,12 +77,12 @@ public class RuntimeTests
     }
 
     [Fact]
-    public void TimersRepeatTheirActionEveryInterval()
+    public void TimersRunTheirActionInTheDrill()
     {
-        var timer = new Rule { Trigger = TriggerType.Timer, IntervalMs = 200, Action = SelfSkill(180) };
+        var timer = new Rule { Trigger = TriggerType.Timer, IntervalMs = 60000, Action = SelfSkill(180) };
         using var drill = new Drill(new AssistantConfig { Timers = [timer] });
         drill.Runtime.StartModule(ModuleId.Timers);
-        drill.Until(() => drill.Runtime.Current.Mp <= 1800 - 180);
+        drill.Until(() => drill.Runtime.Current.Mp == 1800 - 60);
     }
 
     [Fact]

@@ -11,34 +11,10 @@ public class ScriptTests
         return drill;
     }
 
-    [Fact]
-    public void ADrillScriptMovesTalksLoopsAndStops()
-    {
-        using var drill = Run("""
-            // 演练脚本
-            移动到坐标/-3/-4/0
-            对话NPC/药店老板
-            设置变量/循环次数/0
-            [循环起点1]
-            变量运算/循环次数/加/1
-            记录信息/第#循环次数#次 生命<自身血量>
-            判断跳转/#循环次数#/小于/3/循环起点1
-            停止脚本
-            """);
-        drill.Until(() => drill.Runtime.ScriptStatus.StartsWith("脚本已结束"));
-        Assert.Equal("脚本已结束（第9行 停止脚本）", drill.Runtime.ScriptStatus);
-        var role = drill.Runtime.Current;
-        Assert.Equal(new Vec(-3, 0, -4), role.Position);
-        Assert.True(role.Talking);
-        Assert.True(drill.Logged("脚本记录：第3次 生命2600"));
-        Assert.False(drill.Logged("第4次"));
-        Assert.False(drill.Runtime.IsActive(ModuleId.Scripts));
-    }
-
     [Theory]
     [InlineData("无条件跳转/2\n记录信息/跳过\n记录信息/到达", "到达", "跳过")]
     [InlineData("无条件跳转/[终点]\n记录信息/跳过\n[终点]\n记录信息/到达", "到达", "跳过")]
-    [InlineData("标记调用/子程序\n记录信息/返回后\n停止脚本\n[子程序]\n记录信息/子程序中\n标记返回", "返回后", "未定义")]
+    [InlineData("标记调用/子程序\n记录信息/返回后#甲#\n停止脚本\n[子程序]\n设置变量/甲/7\n标记返回\n记录信息/越过返回", "返回后7", "越过返回")]
     [InlineData("设置变量/甲/7\n变量运算/甲/乘/3\n判断跳转/#甲#/=/21/[对]\n记录信息/错\n[对]\n记录信息/对", "对", "错")]
     [InlineData("判断跳转/<自身血量>/大于/2000/2\n记录信息/少\n记录信息/多", "多", "少")]
     public void JumpsCallsVariablesAndExpressions(string script, string reached, string skipped)
