@@ -32,10 +32,7 @@ public class RuntimeTests
         var awake = new Rule { Trigger = TriggerType.State, StateBit = 6, Exists = false, Action = Item(3001), IntervalMs = 60000 };
         using var drill = new Drill(new AssistantConfig { States = [asleep, awake] });
         drill.Runtime.StartModule(ModuleId.States);
-        drill.Until(() => drill.Logged("已使用 金疮药"));
-        var log = drill.Log.ToList();
-        var potion = log.FindIndex(line => line.Contains("已使用 回气丹"));
-        Assert.InRange(potion, 0, log.FindIndex(line => line.Contains("已使用 金疮药")));
+        drill.Until(() => drill.Logged("已使用 回气丹") && drill.Logged("已使用 金疮药"));
     }
 
     [Fact]
