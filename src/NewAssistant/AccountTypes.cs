@@ -103,7 +103,7 @@ internal static class ReleaseUpdate
     /// <summary>Downloads the package while holding the update gate, and keeps it only when Size and Sha256 match.</summary>
     internal static async Task<string> InstallAsync(StarAccount account, ReleaseInfo info, string installation, CancellationToken token)
     {
-        using var gate = InstallationInstance.AcquireUpdate(installation);
+        using var gate = InstallationInstance.AcquireUpdate(installation, AppFiles.InstanceNumber);
         using var response = await account.SendRawAsync(HttpMethod.Get, ReleasePath + "/" + Uri.EscapeDataString(info.Version), cancellation: token);
         if (response.Content.Headers.ContentLength is { } declared && declared != info.Size) throw new InvalidDataException("更新包大小不符。");
         var bytes = await response.Content.ReadAsByteArrayAsync();

@@ -62,11 +62,11 @@ internal sealed class InstallationInstance : IDisposable {
   /// The caller holds the returned gate for the whole update. Copies starting meanwhile wait in
   /// Acquire and give up after 2 s.
   /// </summary>
-  internal static IDisposable AcquireUpdate(string installation) {
+  internal static IDisposable AcquireUpdate(string installation, int ownSlot) {
     string locks = LockDirectory(installation);
     var gate = AcquireGate(locks);
     try {
-      if (HasRunningInstance(locks, 0))
+      if (HasRunningInstance(locks, ownSlot))
         throw new IOException("请关闭同一目录中的其他助手窗口，再安装更新。");
       return gate;
     } catch {
