@@ -59,9 +59,8 @@ public class ScriptTests
     public void ARefusedFightStartEndsTheScriptAtItsLine()
     {
         using var drill = Run("记录信息/一\n启动打怪\n记录信息/二");
-        drill.Until(() => drill.Runtime.ScriptStatus.StartsWith("第2行："));
+        drill.Until(() => drill.Runtime.ScriptStatus.StartsWith("第2行：") && !drill.Runtime.IsActive(ModuleId.Scripts));
         Assert.Equal("第2行：请先勾选挂机怪物", drill.Runtime.ScriptStatus);
-        Assert.False(drill.Runtime.IsActive(ModuleId.Scripts));
         Assert.False(drill.Logged("脚本记录：二"));
     }
 
