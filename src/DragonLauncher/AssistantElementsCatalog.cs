@@ -292,7 +292,7 @@ namespace DragonLauncher
                                     // FLOAT 值位於原始記錄偏移 +72。
                                     int rawValue = BitConverter.ToInt32(record, 72);
                                     float floatValue = BitConverter.ToSingle(record, 72);
-                                    if (Math.Abs(rawValue) > 1000000
+                                    if (Math.Abs((long)rawValue) > 1000000
                                         && !float.IsNaN(floatValue)
                                         && !float.IsInfinity(floatValue)
                                         && Math.Abs(floatValue) < 10000f)

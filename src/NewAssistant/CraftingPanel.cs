@@ -128,6 +128,8 @@ internal sealed class CraftingPanel : UserControl
         settings.RefineIntervalMs = (int)refineGap.Value;
         settings.EngraveIntervalMs = (int)engraveGap.Value;
         settings.Count = (int)engraveAttempts.Value;
+        // Before the first bag read the lists are empty, so the saved refine choice stays.
+        if (refineOrb.Items.Count == 0) return;
         settings.RefineEquipment = refineEquipment.CheckedItems.Cast<AssistantInventoryItem>().Select(CraftItemRef.From).ToList();
         settings.RefineOrb = refineOrb.SelectedItem is AssistantInventoryItem orb && !orb.IsNone ? CraftItemRef.From(orb) : null;
     }

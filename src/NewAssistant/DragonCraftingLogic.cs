@@ -50,7 +50,7 @@ internal static class DragonCraftingLogic
             foreach (var item in items)
                 if (item.Id == material.Id)
                     available = checked(available + item.Count);
-            if (available < material.Count)
+            if (available < recipe.Materials.Where(line => line.Id == material.Id).Sum(line => line.Count))
                 throw new InvalidOperationException($"材料不足：{material}");
         }
     }
@@ -180,8 +180,9 @@ internal static class DragonCraftingLogic
     }
 
     /// <summary>
-    /// The pocket signature must differ. Each material must drop by at least its count, so a larger
-    /// drop still passes. The item must still be found by identity or at its old position.
+    /// The pocket signature must differ. Each material must drop by at least its count (lines of
+    /// the same material added up), so a larger drop still passes. The item must still be found by
+    /// identity or, with the same Id, at its old position.
     /// </summary>
     internal static bool RecordedEngraveCompleted(AssistantInventorySnapshot before, AssistantInventorySnapshot after,
         AssistantInventoryItem equipment, AssistantEngraveRecipe recipe)
@@ -194,11 +195,11 @@ internal static class DragonCraftingLogic
         {
             var beforeCount = CountItem(before.AllItems, material.Id);
             var afterCount = CountItem(after.AllItems, material.Id);
-            if (beforeCount - afterCount < material.Count)
+            if (beforeCount - afterCount < recipe.Materials.Where(line => line.Id == material.Id).Sum(line => line.Count))
                 return false;
         }
         return ResolveItem(after.Equipment, equipment) != null ||
-               FindEquipmentAt(after.Equipment, equipment.Position) != null;
+               FindEquipmentAt(after.Equipment, equipment.Position)?.Id == equipment.Id;
     }
 
     internal static bool TryInferRecordedEngrave(AssistantInventorySnapshot before, AssistantInventorySnapshot after,

@@ -92,7 +92,7 @@ public sealed class NamedChecklist:UserControl
         loading=true;list.BeginUpdate();list.Items.Clear();
         // Selected but undetected ids are listed after the detected rows, so unchecking them
         // remains possible.
-        var missing=selected.Where(id=>fresh.All(x=>x.Id!=id)).Select(id=>names.GetValueOrDefault(id)??new NamedOption(id,lookup(id),"已选 · 当前未侦测",false));
+        var missing=selected.Where(id=>fresh.All(x=>x.Id!=id)).Select(id=>new NamedOption(id,names.GetValueOrDefault(id)?.Name??lookup(id),"已选 · 当前未侦测",false));
         foreach(var row in fresh.Concat(missing).Where(x=>search.Text.Length==0||x.Name.Contains(search.Text,StringComparison.OrdinalIgnoreCase)))
         {
             var item=new ListViewItem(row.Name){Tag=row.Id,Checked=selected.Contains(row.Id),ForeColor=row.Available?Ui.Ink:Ui.Muted};

@@ -196,9 +196,9 @@ public sealed class ResponseChecklistEditor : UserControl
         }
         // An action returned while still excluded is revealed once an exclusion update no longer
         // contains it.
-        if (pendingReturn is not { } key) return;
+        if (pendingReturn is not { } key || excluded.Contains(key)) return;
         pendingReturn = null;
-        if (!excluded.Contains(key)) RevealReturned(key);
+        RevealReturned(key);
     }
 
     internal void ReturnToPool(Response action)
@@ -240,7 +240,7 @@ public sealed class ResponseChecklistEditor : UserControl
     private void RequestTransfer(ListViewItem? item)
     {
         if (item?.Tag is not ValueTuple<ResponseType, int> id || excluded.Contains(id) ||
-            !known.TryGetValue(id, out var action) || !IsPoolAction(action)) return;
+            !(known.TryGetValue(id, out var action) || returned.TryGetValue(id, out action)) || !IsPoolAction(action)) return;
         // A handler can reject the transfer by throwing. Its message is shown instead of escaping
         // the UI event.
         try { TransferRequested?.Invoke(WithTarget(action)); }

@@ -86,7 +86,8 @@ sealed class RoleSettingsStore(string folder)
         if (File.Exists(path)) return;
         // CreateNew throws if another process created the file after the check; the filter
         // swallows only that case, so the first copy is kept and other IO errors still propagate.
-        try { using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read); JsonSerializer.Serialize(stream, config, AppFiles.Json); }
+        // A failed write deletes its partial file, so the filter does not match it.
+        try { using var stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.Read); try { JsonSerializer.Serialize(stream, config, AppFiles.Json); stream.Flush(); } catch { stream.Dispose(); File.Delete(path); throw; } }
         catch (IOException) when (File.Exists(path)) { }
     }
 }

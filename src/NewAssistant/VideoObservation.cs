@@ -141,12 +141,12 @@ internal static class VideoObservation
     static bool HasCastBar(VideoFrame frame)
     {
         // Tries vertical offsets of up to two reference rows. The bar needs dark lines above and
-        // below plus a gold fill.
+        // below plus a gold fill between them.
         for (var vertical = -2; vertical <= 2; vertical++)
         {
             if (Fraction(frame, 445, 409 + vertical, 552, 410 + vertical, IsBarDark) < .78) continue;
             if (Fraction(frame, 445, 416 + vertical, 552, 417 + vertical, IsBarDark) < .78) continue;
-            if (Fraction(frame, 484, 408 + vertical, 512, 409 + vertical, IsBarGold) >= .60) return true;
+            if (Fraction(frame, 484, 412 + vertical, 512, 413 + vertical, IsBarGold) >= .60) return true;
         }
         return false;
     }

@@ -63,12 +63,13 @@ internal sealed class ElementsFile
         return bytes;
     }
 
-    /// <summary>A game root with a sword, a soul stone, a monster, an NPC, an engrave attribute and one engrave recipe.</summary>
+    /// <summary>A game root with a sword, a soul stone, a monster, an NPC, two engrave attributes (one a float of -0) and one engrave recipe.</summary>
     internal static string Sample()
     {
         var root = Path.Combine(Path.GetTempPath(), "game-" + Guid.NewGuid().ToString("N"));
         new ElementsFile()
             .Add(0, 5, Record(84, 5, (4, "攻击"), (72, 50)))
+            .Add(0, 6, Record(84, 6, (4, "防御"), (72, BitConverter.ToInt32(BitConverter.GetBytes(-0f), 0))))
             .Add(3, 1001, Record(624, 1001, (12, "青铜剑"), (620, 30)))
             .Add(35, 2001, Record(72, 2001, (8, "红魂石")))
             .Add(38, 501, Record(140, 501, (8, "野狼")))

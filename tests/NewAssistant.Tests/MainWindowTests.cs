@@ -30,6 +30,24 @@ public class MainWindowTests
     }
 
     [Fact]
+    public void AnActionTakenOffARuleIsListedAndCanBeAddedBack()
+    {
+        var config = new AssistantConfig();
+        WithWindow(config, (window, drill) =>
+        {
+            var editor = WinFormsHost.Find<RuleTransferEditor>(Page(window, "保护反应"));
+            Assert.True(editor.SaveCondition());
+            Assert.True(editor.TryAddAction(new Response { Type = ResponseType.Item, Id = 3999, Name = "旧药" }));
+            Assert.True(editor.RemoveAt(0));
+            var row = WinFormsHost.All(editor.Choices).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).Single(i => i.Text == "旧药");
+            // What a double-click on the row does.
+            typeof(ResponseChecklistEditor).GetMethod("RequestTransfer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(editor.Choices, [row]);
+            return Task.CompletedTask;
+        });
+        Assert.Equal(3999, config.Protection.Single().Action.Id);
+    }
+
+    [Fact]
     public void AProtectionRuleAddedInTheEditorReachesTheRuntimeAndFires()
     {
         var config = new AssistantConfig();
@@ -82,14 +100,36 @@ public class MainWindowTests
     }
 
     [Fact]
-    public void TheCraftingPageShowsTheRefusalOutsideALiveClient()
+    public void ATickedMonsterThatIsNoLongerDetectedShowsAsSuch()
     {
         WithWindow(new AssistantConfig(), async (window, drill) =>
         {
+            var monsters = WinFormsHost.Find<NamedChecklist>(Page(window, "自动挂机"));
+            WinFormsHost.Find<Button>(monsters, b => b.Text == "刷新怪物").PerformClick();
+            monsters.List.Items.Cast<ListViewItem>().Single(i => i.Text == "山贼").Checked = true;
+            drill.Runtime.Unbind();
+            await WinFormsHost.Until(() => !drill.Runtime.Current.Connected);
+            WinFormsHost.Find<Button>(monsters, b => b.Text == "刷新怪物").PerformClick();
+            var row = monsters.List.Items.Cast<ListViewItem>().Single(i => i.Text == "山贼");
+            Assert.Equal(("已选 · 当前未侦测", true), (row.SubItems[1].Text, row.Checked));
+        });
+    }
+
+    [Fact]
+    public void TheCraftingPageShowsTheRefusalOutsideALiveClient()
+    {
+        var sword = new CraftItemRef { Id = 1001, Slot = 2, Name = "青铜剑" };
+        var config = new AssistantConfig { Crafting = new CraftSettings { RefineEquipment = [sword], RefineOrb = new CraftItemRef { Id = 4001 } } };
+        WithWindow(config, async (window, drill) =>
+        {
             var page = Page(window, "装备工作区");
+            // Saving before any bag was read keeps the saved refine choice.
+            WinFormsHost.Find<Button>(page, b => b.Text == "保存装备设置").PerformClick();
             WinFormsHost.Find<Button>(page, b => b.Text == "刷新背包与配方").PerformClick();
             await WinFormsHost.Until(() => WinFormsHost.All(page).OfType<Label>().Any(l => l.Text == "请先绑定支持装备功能的x64角色"));
         });
+        var saved = AppFiles.Read(Program.ConfigPath, new AssistantConfig()).Crafting;
+        Assert.Equal((1001, 4001), (Assert.Single(saved.RefineEquipment).Id, saved.RefineOrb?.Id));
     }
 
     [Fact]

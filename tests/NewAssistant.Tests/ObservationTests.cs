@@ -20,7 +20,7 @@ public class ObservationTests
                 }
         }
         if (panel) Fill(458, 8, 538, 26, 30, 60, 90);
-        if (bar) { Fill(445, 409, 552, 410, 20, 20, 20); Fill(445, 416, 552, 417, 20, 20, 20); Fill(484, 408, 512, 409, 200, 160, 40); }
+        if (bar) { Fill(445, 409, 552, 410, 20, 20, 20); Fill(445, 416, 552, 417, 20, 20, 20); Fill(484, 410, 512, 416, 200, 160, 40); }
         return new VideoFrame(at, Width, Height, pixels);
     }
 
