@@ -248,7 +248,7 @@ internal sealed class CraftingPanel : UserControl
         foreach (var order in settings.EngraveOrders)
         {
             // Without live progress, the saved attempt count is shown and the state reads "等待".
-            var item = progress.GetValueOrDefault(order.Key, (Count: order.Attempts, State: null as string));
+            var item = progress.GetValueOrDefault(order.Key, (Count: order.Attempts, State: null));
             var row = engraveQueue.Rows.Add($"{order.Equipment} / {order.RecipeName}", $"{item.Count}/{order.MaximumAttempts}", item.State ?? "等待");
             engraveQueue.Rows[row].Tag = order.Key;
         }

@@ -132,7 +132,7 @@ public sealed class ResponseChecklistEditor : UserControl
         try
         {
             target.SelectedIndex = Math.Clamp((int)value, 0, target.Items.Count - 1);
-            player.Value = Math.Clamp((decimal)playerId, player.Minimum, player.Maximum);
+            player.Value = Math.Clamp(playerId, player.Minimum, player.Maximum);
         }
         finally { settingTarget = false; }
         if (before != ActionTarget) TargetContextChanged?.Invoke();

@@ -133,7 +133,7 @@ internal static class WorldReader
                 ulong x = BitConverter.ToUInt64(d, q);
                 while (x != 0)
                 {
-                    if (!seen.Add(x) || seen.Count > (int)Math.Min(start + UnitTraversalOverflowAllowance, (ulong)NativeUnitEntryTraversalMaximum)) { ok = false; break; }
+                    if (!seen.Add(x) || seen.Count > (int)Math.Min(start + UnitTraversalOverflowAllowance, NativeUnitEntryTraversalMaximum)) { ok = false; break; }
                     byte[] node = m.ReadBytes(x, UnitNodeSize); ulong value = BitConverter.ToUInt64(node, UnitNodeValueOffset); int id = BitConverter.ToInt32(node, UnitNodeIdOffset); if (value != 0) result.Add((id, value)); else ok = false; x = BitConverter.ToUInt64(node, UnitNodeLinkOffset);
                 }
             }
