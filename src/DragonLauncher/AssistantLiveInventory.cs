@@ -30,12 +30,12 @@ internal static class AssistantLiveInventory
         }
         AssistantClientLayout layout = AssistantClientLayoutResolver.Load(module.FileName);
         Dictionary<int, AssistantCatalogEntry> catalog = AssistantElementsCatalog.Load(binding.GameRoot);
-        ulong module64 = (ulong)module.BaseAddress.ToInt64();
+        ulong imageBase = (ulong)module.BaseAddress.ToInt64();
         using (AssistantProcessMemory memory = new AssistantProcessMemory(binding.ProcessId))
         {
             // Pointer chain: module global, game runner, host player; CheckedAdd turns a zero link
             // into a "not built yet" error.
-            ulong runnerObject = memory.ReadUInt64(module64 + layout.GlobalPointerRva);
+            ulong runnerObject = memory.ReadUInt64(imageBase + layout.GlobalPointerRva);
             ulong runner = memory.ReadUInt64(CheckedAdd(runnerObject, layout.GameRunOffset, "遊戲狀態"));
             ulong hostPlayer = memory.ReadUInt64(CheckedAdd(runner, layout.HostPlayerOffset, "角色狀態"));
             if (hostPlayer == 0ul)
@@ -44,7 +44,7 @@ internal static class AssistantLiveInventory
             }
             // The vtable is absolute in the target, so its RVA is rebased on the loaded module
             // base.
-            ulong pocket = FindPocketInventory(memory, hostPlayer, module64 + layout.InventoryVtableRva);
+            ulong pocket = FindPocketInventory(memory, hostPlayer, imageBase + layout.InventoryVtableRva);
             return ReadSnapshot(memory, pocket, catalog);
         }
     }
@@ -56,17 +56,14 @@ internal static class AssistantLiveInventory
         {
             throw new InvalidOperationException("角色程序尚未綁定。");
         }
-        ProcessModule module;
-        AssistantClientLayout layout;
-        ulong module64;
-        AssistantTaskRuntime.Resolve(binding, out module, out layout, out module64);
+        AssistantTaskRuntime.Resolve(binding, out _, out AssistantClientLayout layout, out ulong imageBase);
         using (AssistantProcessMemory memory = new AssistantProcessMemory(binding.ProcessId))
         {
-            ulong runnerObject = memory.ReadUInt64(module64 + layout.GlobalPointerRva);
+            ulong runnerObject = memory.ReadUInt64(imageBase + layout.GlobalPointerRva);
             ulong runner = memory.ReadUInt64(CheckedAdd(runnerObject, layout.GameRunOffset, "遊戲狀態"));
             ulong hostPlayer = memory.ReadUInt64(CheckedAdd(runner, layout.HostPlayerOffset, "角色狀態"));
             if (hostPlayer == 0ul) throw new InvalidOperationException("角色尚未進入遊戲世界。");
-            ulong equipment = FindEquipmentInventory(memory, hostPlayer, module64 + layout.InventoryVtableRva);
+            ulong equipment = FindEquipmentInventory(memory, hostPlayer, imageBase + layout.InventoryVtableRva);
             ulong slots = memory.ReadUInt64(equipment + 24ul);
             int capacity = memory.ReadInt32(equipment + 32ul);
             // Slots 20 and 21 are read below, so capacity must be at least 22.
@@ -87,18 +84,15 @@ internal static class AssistantLiveInventory
         {
             throw new InvalidOperationException("角色程序尚未綁定。");
         }
-        ProcessModule module;
-        AssistantClientLayout layout;
-        ulong module64;
-        AssistantTaskRuntime.Resolve(binding, out module, out layout, out module64);
+        AssistantTaskRuntime.Resolve(binding, out _, out AssistantClientLayout layout, out ulong imageBase);
         Dictionary<int, AssistantCatalogEntry> catalog = AssistantElementsCatalog.Load(binding.GameRoot);
         using (AssistantProcessMemory memory = new AssistantProcessMemory(binding.ProcessId))
         {
-            ulong runnerObject = memory.ReadUInt64(module64 + layout.GlobalPointerRva);
+            ulong runnerObject = memory.ReadUInt64(imageBase + layout.GlobalPointerRva);
             ulong runner = memory.ReadUInt64(CheckedAdd(runnerObject, layout.GameRunOffset, "遊戲狀態"));
             ulong hostPlayer = memory.ReadUInt64(CheckedAdd(runner, layout.HostPlayerOffset, "角色狀態"));
             if (hostPlayer == 0ul) throw new InvalidOperationException("角色尚未進入遊戲世界。");
-            ulong equipment = FindEquipmentInventory(memory, hostPlayer, module64 + layout.InventoryVtableRva);
+            ulong equipment = FindEquipmentInventory(memory, hostPlayer, imageBase + layout.InventoryVtableRva);
             ulong slots = memory.ReadUInt64(equipment + 24ul);
             int capacity = memory.ReadInt32(equipment + 32ul);
             // The 64-slot cap bounds the pointer read to 512 bytes.

@@ -35,8 +35,7 @@ internal static class CommandRouter
     internal static int Profession(string name)
     {
         if (int.TryParse(name, NumberStyles.None, CultureInfo.InvariantCulture, out var id)) return id;
-        var index = Array.IndexOf(Professions, name.Trim());
-        return index;
+        return Array.IndexOf(Professions, name.Trim());
     }
 
     /// <summary>A state number, or a name of Labels.States.</summary>
