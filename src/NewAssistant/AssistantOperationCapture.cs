@@ -52,7 +52,7 @@ internal sealed class AssistantOperationCapture : IDisposable
                 run + (ulong)layout.HostPlayerOffset);
             var session = memory.ReadUInt64(
                 globalData + (ulong)layout.GameSessionOffset);
-            if (player == 0 || memory.ReadInt32(player + 2392) != binding.RoleId)
+            if (player == 0 || memory.ReadInt32(player + ClientRoleIdentity.RoleIdOffset) != binding.RoleId)
                 throw new IOException("录制角色正在切换");
             view.Write(24, session); view.Write(32, player);
             view.Write(40, run + 56);
@@ -104,7 +104,7 @@ internal sealed class AssistantOperationCapture : IDisposable
                 var session = memory.ReadUInt64(
                     globalData + (ulong)clientLayout.GameSessionOffset);
                 if (player == 0 || session == 0 ||
-                    memory.ReadInt32(player + 2392) != roleId)
+                    memory.ReadInt32(player + ClientRoleIdentity.RoleIdOffset) != roleId)
                 { view.Write(8, 0); return; }
                 if (view.ReadUInt64(32) != player || view.ReadUInt64(24) != session ||
                     view.ReadUInt64(40) != run + 56)

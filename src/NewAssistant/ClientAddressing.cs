@@ -82,7 +82,7 @@ internal static class ClientRegions
 
 internal readonly record struct ClientRoleIdentity(ulong Game, ulong Run, ulong Host, int RoleId)
 {
-    const ulong HostPlayerVtable = 0x15E38C8, RoleIdOffset = 0x958, RoleNameOffset = 0xD68;
+    internal const ulong HostPlayerVtable = 0x15E38C8, RoleIdOffset = 0x958, RoleNameOffset = 0xD68;
     internal static ClientRoleIdentity? Read(AssistantProcessMemory memory, ulong image, AssistantClientLayout layout, ClientAddressProfile profile)
     {
         var game = memory.ReadUInt64(checked(image + layout.GlobalPointerRva));

@@ -45,7 +45,7 @@ internal static class WorldReader
         ulong self = AssistantTaskRuntime.FindNestedPointer(m, world, NpcUnitManagerOffset, image + layout.NpcManagerVtableRva);
         if (self != 0)
         {
-            bool complete; foreach (var unit in Entries(m, self, out complete))
+            foreach (var unit in Entries(m, self, out _))
             {
                 int id = unit.Id; ulong a = unit.Address;
                 if (!PvePolicy.NativeNpc(id)) continue;
@@ -93,7 +93,7 @@ internal static class WorldReader
         }
         if (nativeComplete) s.Known.Add("Players");
     }
-    private static Vec Position(byte[] b) => new((double)BitConverter.ToSingle(b, 0x48), (double)BitConverter.ToSingle(b, 0x4c), (double)BitConverter.ToSingle(b, 0x50));
+    private static Vec Position(byte[] b) => new(BitConverter.ToSingle(b, 0x48), BitConverter.ToSingle(b, 0x4c), BitConverter.ToSingle(b, 0x50));
     internal static string? ReadName(AssistantProcessMemory m, ulong slot)
     {
         try
@@ -116,7 +116,7 @@ internal static class WorldReader
     {
         complete = false;
         byte[] h = m.ReadBytes(manager, 0x300);
-        for (int p = 0; p + 0x30 <= h.Length; p += 8)
+        for (int p = 0; p + UnitSpaceHeaderSize <= h.Length; p += 8)
         {
             ulong start = BitConverter.ToUInt64(h, p + 8), table = BitConverter.ToUInt64(h, p + 0x10), end = BitConverter.ToUInt64(h, p + 0x18), buckets = BitConverter.ToUInt64(h, p + 0x20), over = BitConverter.ToUInt64(h, p + 0x28);
             // Rehashing keeps a larger bucket array with zero size indefinitely; validate capacity and
