@@ -29,14 +29,14 @@ internal static class LegacyConditions
             case "任务跳转":R("Tasks");var questId=PositiveId(A(0),"任务");var questFlag=A(1);if(!(questFlag is "存在" or "不存在"))throw new NotSupportedException("任务跳转只核对了存在／不存在，完成标志尚未适配");result=Exists(s.Tasks.ContainsKey(questId),A(1));break;
             // A numeric argument is always taken as a map ID. Anything else matches the map name
             // or, when regions are known, a region name.
-            case "地图跳转" or "地图ID跳转":R("Map");if(int.TryParse(A(0),out var mi))result=s.MapId==mi;else{R("MapName");result=s.MapName==A(0)||s.Known.Contains("Regions")&&s.RegionNames.Contains(A(0));}break;
+            case "地图跳转" or "地图ID跳转":R("Map");if(int.TryParse(A(0),out var mapId))result=s.MapId==mapId;else{R("MapName");result=s.MapName==A(0)||s.Known.Contains("Regions")&&s.RegionNames.Contains(A(0));}break;
             // With three or more arguments, a right value above 100 compares absolute HP,
             // otherwise percent. The short form means "below": "50%" gives HpPercent < 50.
             case "血量跳转":R("Hp");result=p.Length>=3?Cmp(D(1)>100?s.Hp:s.HpPercent,0,1):s.HpPercent<Num.Get(A(0).TrimEnd('%'),0);break;
             // With no current target this returns true with result false. A threshold of 100 or
             // less with a known MaxHp compares percent, so Hp 300 of 1200 against 30 gives 25 <
             // 30.
-            case "目标血量跳转":R("TargetHp");var tgt=s.Entities.FirstOrDefault(e=>e.Id==s.TargetId);if(tgt==null)break;double thp=p.Length>=3?D(1):Num.Get(A(0).TrimEnd('%'),0);double tv=thp<=100&&tgt.MaxHp>0?tgt.Hp*100/tgt.MaxHp:tgt.Hp;result=p.Length>=3?LegacyExpressions.Number(tv,A(0),thp):tv<thp;break;
+            case "目标血量跳转":R("TargetHp");var targetEntity=s.Entities.FirstOrDefault(e=>e.Id==s.TargetId);if(targetEntity==null)break;double threshold=p.Length>=3?D(1):Num.Get(A(0).TrimEnd('%'),0);double targetHp=threshold<=100&&targetEntity.MaxHp>0?targetEntity.Hp*100/targetEntity.MaxHp:targetEntity.Hp;result=p.Length>=3?LegacyExpressions.Number(targetHp,A(0),threshold):targetHp<threshold;break;
             case "状态跳转":R("States");result=Exists(s.States.Contains(CommandRouter.StateId(A(0))),A(1));break;
             case "任务物品存在跳转":R("TaskInventory");result=s.TaskItems.Any(i=>i.Count>0&&RuntimeContext.Match(i.Name,A(0),i.Id));if(p.Length>=3)result=Exists(result,A(1));break;
             case "任务物品数量跳转":R("TaskInventory");result=Cmp(s.TaskItems.Where(i=>RuntimeContext.Match(i.Name,A(0),i.Id)).Sum(i=>i.Count),1,2);break;

@@ -114,14 +114,14 @@ internal static class RecordedRequestDecoder
     {
         if (packet == null || packet.Length < 2)
             return Pending("操作请求不完整");
-        ushort ps = BitConverter.ToUInt16(packet);
+        ushort code = BitConverter.ToUInt16(packet);
 
         // Extended decoding runs first. Its null means "not handled", and the packet then falls
         // through to the branches below.
         var extended = Extended(packet, observed);
         if (extended != null)
             return extended;
-        if (ps >= 65521 && ps <= 65528)
+        if (code >= 65521 && code <= 65528)
         {
             // Length 14 is the 2-byte code plus three int32 fields a, b and c.
             if (packet.Length != 14)
@@ -129,11 +129,11 @@ internal static class RecordedRequestDecoder
             int a = BitConverter.ToInt32(packet, 2);
             int b = BitConverter.ToInt32(packet, 6);
             int c = BitConverter.ToInt32(packet, 10);
-            if (ps == 65528)
+            if (code == 65528)
                 return new DecodedRecordedRequest("关闭多余窗口");
-            if (ps == 65525)
+            if (code == 65525)
                 return new DecodedRecordedRequest("普通拾取/1");
-            if (ps == 65527)
+            if (code == 65527)
             {
                 if (a <= 0 || b < 0 || b > 31 || c < 0 || c > 255)
                     return Pending("穿装备目标槽位无效");
@@ -141,9 +141,9 @@ internal static class RecordedRequestDecoder
             }
             // The script is empty with no reason, so Ready is false and nothing is reported as
             // pending.
-            if (ps == 65522 && a == 59412)
+            if (code == 65522 && a == 59412)
                 return new DecodedRecordedRequest("");
-            if (ps == 65522)
+            if (code == 65522)
             {
                 // A plain use needs a negative c. A count of 1 is left out: a=100, b=3 gives
                 // "使用物品/100/3".
@@ -151,9 +151,9 @@ internal static class RecordedRequestDecoder
                     return Pending("指定装备槽用物尚需核对");
                 return new DecodedRecordedRequest("使用物品/" + a + (b == 1 ? "" : "/" + b));
             }
-            if ((ps == 65521 || ps == 65526))
+            if ((code == 65521 || code == 65526))
             {
-                string cast = ps == 65526 ? "使用精灵技能" : "使用技能";
+                string cast = code == 65526 ? "使用精灵技能" : "使用技能";
                 if (a <= 0) return Pending("技能ID无效");
                 // A cast is on self when the target is the role, or when no target was sent or
                 // selected and the skill has type 2.
@@ -166,16 +166,16 @@ internal static class RecordedRequestDecoder
                     return new DecodedRecordedRequest($"选中目标/{targetRef}\n{cast}/{a}/目标");
                 return Pending("技能目标未核对为可重选怪物");
             }
-            if (ps == 65523 && a == 0)
+            if (code == 65523 && a == 0)
                 return new DecodedRecordedRequest("取消选中");
             // A null kind lets a select match either a monster or an NPC.
-            string expected = ps == 65525 ? "掉落" : ps == 65524 ? "怪物" : null;
+            string expected = code == 65525 ? "掉落" : code == 65524 ? "怪物" : null;
             string targetReference = EntityReference(observed, a, expected);
             if (targetReference != null)
-                return new DecodedRecordedRequest((ps == 65525 ? "拾取物品/" : ps == 65524 ? "使用普攻/" : "选中目标/") + targetReference);
+                return new DecodedRecordedRequest((code == 65525 ? "拾取物品/" : code == 65524 ? "使用普攻/" : "选中目标/") + targetReference);
             return Pending("目标未读取为可保存的NPC、怪物或掉落");
         }
-        if (ps == 184)
+        if (code == 184)
         {
             if (packet.Length < 6) return Pending("批量拾取请求不完整");
             int n = BitConverter.ToInt32(packet, 2);
@@ -184,7 +184,7 @@ internal static class RecordedRequestDecoder
             if (n < 1 || n > 255 || packet.Length != 6 + n * 8) return Pending("批量拾取请求长度不符");
             return new DecodedRecordedRequest("一键拾取/1");
         }
-        if (ps == 35)
+        if (code == 35)
         {
             if (packet.Length != 6) return Pending("NPC交谈请求长度不符");
             int id = BitConverter.ToInt32(packet, 2);
@@ -195,7 +195,7 @@ internal static class RecordedRequestDecoder
             catch (InvalidDataException) { return Pending("NPC名称需要稳定模板ID才能重播"); }
             return new DecodedRecordedRequest("对话NPC/" + reference);
         }
-        if (ps == 37)
+        if (code == 37)
         {
             // The int32 at offset 6 is the payload length after the 10-byte head. A 26-byte packet
             // carries 16.
@@ -226,7 +226,7 @@ internal static class RecordedRequestDecoder
             }
             return Pending("尚未解码的NPC服务类型：" + service);
         }
-        if (ps == 109)
+        if (code == 109)
         {
             // Only the 17-byte form is accepted: byte 2 is 0, the int32 at 5 is 1, the item is at
             // 9 and its argument at 13.
@@ -238,7 +238,7 @@ internal static class RecordedRequestDecoder
             if (item == 59412 && arg > 0) return new DecodedRecordedRequest($"道具传送/{item}/{arg}");
             return Pending($"待适配的带参数道具：{item}，参数：{arg}");
         }
-        return Pending("尚未解码的客户端操作：" + ps);
+        return Pending("尚未解码的客户端操作：" + code);
     }
 
     private static DecodedRecordedRequest Pending(string why) => new(string.Empty, why);
