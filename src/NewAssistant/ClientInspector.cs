@@ -136,19 +136,19 @@ internal static partial class ClientMapNames
                 BitConverter.ToUInt32(suffix, 4) != 0x00020003 ||
                 BitConverter.ToUInt32(suffix, 284) != 0x00020003)
                 throw new InvalidDataException("PCK版本未支持");
-            var index64 = checked((long)(BitConverter.ToUInt64(suffix, 8) ^
+            var entryPosition = checked((long)(BitConverter.ToUInt64(suffix, 8) ^
                 0xffffffffa8937462UL));
             var count = BitConverter.ToUInt32(suffix, 280);
             if (count > 1_000_000) throw new InvalidDataException("PCK索引过大");
             for (var i = 0u; i < count; i++)
             {
-                var size = Read(index64, 8);
-                var length2 = BitConverter.ToUInt32(size, 0) ^ 0xa8937462;
-                if (length2 != (BitConverter.ToUInt32(size, 4) ^ 0xa8937462 ^ 0x59374231) ||
-                    length2 < 6 || length2 > 4096)
+                var size = Read(entryPosition, 8);
+                var entryLength = BitConverter.ToUInt32(size, 0) ^ 0xa8937462;
+                if (entryLength != (BitConverter.ToUInt32(size, 4) ^ 0xa8937462 ^ 0x59374231) ||
+                    entryLength < 6 || entryLength > 4096)
                     throw new InvalidDataException("PCK索引无效");
-                var record = Inflate(Read(index64 + 8, (int)length2), 512);
-                index64 += 8 + length2;
+                var record = Inflate(Read(entryPosition + 8, (int)entryLength), 512);
+                entryPosition += 8 + entryLength;
                 if (record.Length is not 284 and not 288)
                     throw new InvalidDataException("PCK记录长度无效");
                 var nul = Array.IndexOf(record, (byte)0, 0, 260);

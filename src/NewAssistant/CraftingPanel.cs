@@ -166,7 +166,7 @@ internal sealed class CraftingPanel : UserControl
         box.BeginUpdate(); box.Items.Clear(); box.Items.AddRange(options.ToArray());
         // Gear reselected from the old selection must match both Id and Position, so a second copy
         // in another bag slot is not picked. With an explicit id, items match by Id alone.
-        var match = box.Items.Cast<object>().ToList().FindIndex(value => value is AssistantInventoryItem gear && old is AssistantInventoryItem gear2 && id < 0 ? gear.Id == gear2.Id && gear.Position == gear2.Position : value is AssistantInventoryItem value2 ? (!value2.IsNone ? value2.Id == prior : prior == 0) : value is AssistantEngraveRecipe value3 && value3.Id == prior);
+        var match = box.Items.Cast<object>().ToList().FindIndex(value => value is AssistantInventoryItem gear && old is AssistantInventoryItem oldGear && id < 0 ? gear.Id == oldGear.Id && gear.Position == oldGear.Position : value is AssistantInventoryItem optionItem ? (!optionItem.IsNone ? optionItem.Id == prior : prior == 0) : value is AssistantEngraveRecipe optionRecipe && optionRecipe.Id == prior);
         if (box.Items.Count > 0) box.SelectedIndex = match >= 0 ? match : 0;
         box.EndUpdate();
     }
