@@ -40,7 +40,7 @@ internal sealed class AutomationEngine
         return mode == FilterMode.Include ? listed : !listed;
     }
 
-    private static string[] To(Vec point) => [RuntimeContext.N(point.X), RuntimeContext.N(point.Y), RuntimeContext.N(point.Z)];
+    private static string[] To(Vec point) => [RuntimeContext.Number(point.X), RuntimeContext.Number(point.Y), RuntimeContext.Number(point.Z)];
 
     private bool Due(string key, int intervalMs, long now) => !lastSent.TryGetValue(key, out var at) || now - at >= intervalMs;
 

@@ -51,7 +51,7 @@ internal sealed class RouteRecorder
         }
         if (recordedAt is null || role.Position.Distance(recordedAt) >= MoveMeters)
         {
-            Add($"移动到坐标/{RuntimeContext.N(Math.Round(role.Position.X, 1))}/{RuntimeContext.N(Math.Round(role.Position.Z, 1))}/{RuntimeContext.N(Math.Round(role.Position.Y, 1))}");
+            Add($"移动到坐标/{RuntimeContext.Number(Math.Round(role.Position.X, 1))}/{RuntimeContext.Number(Math.Round(role.Position.Z, 1))}/{RuntimeContext.Number(Math.Round(role.Position.Y, 1))}");
             recordedAt = role.Position;
         }
         if (state.NpcDialogName is { } npc && npc != last.NpcDialogName) Add($"对话NPC/[{npc}]");

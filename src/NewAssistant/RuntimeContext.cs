@@ -33,4 +33,4 @@ public sealed class RuntimeContext{public required IGameAdapter Adapter;public r
  /// <summary>
  /// InvariantCulture keeps "." as the decimal separator.
  /// </summary>
- public static string N(double n)=>n.ToString(CultureInfo.InvariantCulture);}
+ public static string Number(double n)=>n.ToString(CultureInfo.InvariantCulture);}

@@ -296,7 +296,7 @@ internal sealed class ScriptEngine
             "除" or "/" => right == 0 ? throw new InvalidDataException("变量运算不能除以 0") : left / right,
             _ => throw new InvalidDataException("未知变量运算：" + op)
         };
-        return RuntimeContext.N(value);
+        return RuntimeContext.Number(value);
     }
 
     /// <summary>#名称# is a script variable; &lt;表达式&gt; reads the role.</summary>

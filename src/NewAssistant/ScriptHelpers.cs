@@ -78,7 +78,7 @@ internal static class LegacyExpressions
         ["自身ID"] = ("Role", (s, _) => s.RoleId.ToString()),
         ["自身名字"] = ("Name", (s, _) => s.Name), ["角色名"] = ("Name", (s, _) => s.Name),
         ["自身血量"] = ("Hp", (s, _) => s.Hp.ToString()), ["自身最大血量"] = ("Hp", (s, _) => s.MaxHp.ToString()),
-        ["自身血量百分比"] = ("Hp", (s, _) => RuntimeContext.N(Math.Floor(s.HpPercent))),
+        ["自身血量百分比"] = ("Hp", (s, _) => RuntimeContext.Number(Math.Floor(s.HpPercent))),
         ["自身蓝量"] = ("Mp", (s, _) => s.Mp.ToString()), ["自身真气"] = ("Mp", (s, _) => s.Mp.ToString()),
         ["自身最大蓝量"] = ("Mp", (s, _) => s.MaxMp.ToString()), ["自身最大真气"] = ("Mp", (s, _) => s.MaxMp.ToString()),
         ["自身元气"] = ("Chi", (s, _) => s.Chi.ToString()),
