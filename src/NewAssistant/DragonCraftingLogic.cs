@@ -50,7 +50,7 @@ internal static class DragonCraftingLogic
             foreach (var item in items)
                 if (item.Id == material.Id)
                     available = checked(available + item.Count);
-            if (available < recipe.Materials.Where(line => line.Id == material.Id).Sum(line => line.Count))
+            if (available < RequiredCount(recipe, material.Id))
                 throw new InvalidOperationException($"材料不足：{material}");
         }
     }
@@ -195,7 +195,7 @@ internal static class DragonCraftingLogic
         {
             var beforeCount = CountItem(before.AllItems, material.Id);
             var afterCount = CountItem(after.AllItems, material.Id);
-            if (beforeCount - afterCount < recipe.Materials.Where(line => line.Id == material.Id).Sum(line => line.Count))
+            if (beforeCount - afterCount < RequiredCount(recipe, material.Id))
                 return false;
         }
         return ResolveItem(after.Equipment, equipment) != null ||
@@ -384,6 +384,10 @@ internal static class DragonCraftingLogic
                 total = checked(total + item.Count);
         return total;
     }
+
+    /// <summary>How many of a material the recipe takes: its lines of that material added up.</summary>
+    internal static int RequiredCount(AssistantEngraveRecipe recipe, int materialId) =>
+        recipe.Materials.Where(line => line.Id == materialId).Sum(line => line.Count);
 
     /// <summary>
     /// Position only; callers compare Id themselves.
