@@ -30,7 +30,7 @@ public sealed class SessionRuntime:IDisposable{
     try{await new CraftingRunner(backend,a=>{Log("装备工作区 · "+a);status(a);},progress).Run(kind,options,token);}
     catch(OperationCanceledException){status("已停止");Log("装备工作区已停止");}
     catch(Exception ex){status($"{kind}停止："+ex.Message);Log("装备工作区 · "+ex.Message);}},token);
-   manualOperations[craftingTask]=true;craftingTask.ContinueWith(done=>manualOperations.TryRemove(done,out _));
+   TrackManual(craftingTask);
    return craftingTask;}}
  internal void StopCrafting(){
   lock(craftingGate)craftingToken?.Cancel();
@@ -147,6 +147,8 @@ public sealed class SessionRuntime:IDisposable{
  private readonly CancellationTokenSource life=new();
  private readonly ConcurrentQueue<FightRecordingTransition> fightRecordingTransitions=new();
  private readonly ConcurrentDictionary<Task,bool> manualOperations=new();
+ /// <summary>Dispose waits for a manual operation that is still running; a finished one leaves the set.</summary>
+ private void TrackManual(Task task){manualOperations[task]=true;task.ContinueWith(done=>manualOperations.TryRemove(done,out _));}
  private readonly object snapshotSync=new(),logSync=new();
  private readonly ReaderWriterLockSlim adapterGate=new();
  private readonly Dictionary<ModuleId,Page>pages=Enum.GetValues<ModuleId>().ToDictionary(x=>x,x=>new Page(x));
@@ -471,7 +473,7 @@ public sealed class SessionRuntime:IDisposable{
     {var result=WithAdapter(a=>{var s=a.Read();return a.Execute(new GameAction(kind,args,s.Session,System.Environment.TickCount64+2000,"单次操作",s.MapId,ProtectPlayers),life.Token);});Log("单次操作："+result.Message);}
    }catch(Exception ex){Log("单次操作未完成："+ex.Message);}
   });
-  manualOperations[task]=true;task.ContinueWith(done=>manualOperations.TryRemove(done,out _));
+  TrackManual(task);
  }
  public void PauseScript(){var p=pages[ModuleId.Scripts];var epoch=p.Epoch;p.Commands.Enqueue(()=>{if(epoch!=p.Epoch||!script.Running)return;if(script.AwaitingManualUiStep){ConfirmScriptManualStep();return;}script.Paused=!script.Paused;p.Status=script.Paused?"已手动暂停":"运行中";});}
  public void ConfirmScriptManualStep()
